@@ -3,7 +3,7 @@
 set -u
 cd "$(dirname "$0")"
 dotnet build UIOverhaul.slnx -v q -nologo >/dev/null || { echo "build failed" >&2; exit 1; }
-dotnet run --no-build --project stubs/Services -- 5057 >/tmp/uioverhaul-services.log 2>&1 &
+dotnet run --no-build --project stubs/Services -- 5057 stubs/Services/data >/tmp/uioverhaul-services.log 2>&1 &
 services=$!
 trap 'kill $services 2>/dev/null' EXIT
 dotnet run --no-build --project stubs/UnityPlayer -- --resources stubs/Resources "$@"

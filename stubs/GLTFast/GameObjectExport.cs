@@ -14,22 +14,18 @@ using N = System.Numerics;
 
 namespace GLTFast.Export
 {
-    public enum GltfFormat { Json, Binary }
+    public enum GltfFormat { Binary }
 
     public class ExportSettings
     {
-        public GltfFormat Format { get; set; } = GltfFormat.Json;
+        public GltfFormat Format { get; set; }
     }
 
     public class GameObjectExport
     {
-        private readonly ExportSettings _settings;
         private readonly List<(GameObject[] objects, string name)> _scenes = new List<(GameObject[], string)>();
 
-        public GameObjectExport(ExportSettings exportSettings = null)
-        {
-            _settings = exportSettings ?? new ExportSettings();
-        }
+        public GameObjectExport(ExportSettings exportSettings = null) { }
 
         public bool AddScene(ICollection<GameObject> gameObjects, string name = null)
         {
@@ -41,8 +37,6 @@ namespace GLTFast.Export
         {
             try
             {
-                if (_settings.Format != GltfFormat.Binary)
-                    throw new NotSupportedException("only GLB (GltfFormat.Binary) can be written to a stream");
                 var model = ModelRoot.CreateModel();
                 var materials = new Dictionary<UnityEngine.Material, SharpGLTF.Schema2.Material>();
                 foreach (var (objects, name) in _scenes)

@@ -153,40 +153,11 @@ namespace TriLibCore
 
             var mesh = new Mesh { name = (geometry.Str(1) ?? "").Split('\0')[0] };
             mesh.vertices = vertices;
-            Vector3[] normals = PerVertex(geometry.Child("LayerElementNormal"), "Normals", 3, vertices.Length, a => new Vector3(a[0], a[1], a[2]));
-            if (normals != null)
-                mesh.normals = normals;
-            Vector2[] uvs = PerVertex(geometry.Child("LayerElementUV"), "UV", 2, vertices.Length, a => new Vector2(a[0], a[1]));
-            if (uvs != null)
-                mesh.uv = uvs;
             mesh.subMeshCount = Math.Max(1, submeshes.Count);
             for (int i = 0; i < submeshes.Count; i++)
                 mesh.SetTriangles(submeshes[i].ToArray(), i);
             mesh.RecalculateBounds();
             return mesh;
-        }
-
-        // Only elements mapped per control point carry over: a vertex here is a control point.
-        private static T[] PerVertex<T>(FbxRecord element, string arrayName, int width, int count, Func<float[], T> make)
-        {
-            string mapping = element?.Child("MappingInformationType")?.Str(0);
-            double[] data = element?.Child(arrayName)?.Array();
-            if (data == null || (mapping != "ByVertice" && mapping != "ByVertex" && mapping != "ByControlPoint"))
-                return null;
-            double[] index = element.Child("ReferenceInformationType")?.Str(0) == "IndexToDirect"
-                ? element.Child(arrayName + "Index")?.Array() : null;
-            var result = new T[count];
-            var item = new float[width];
-            for (int i = 0; i < count; i++)
-            {
-                int at = index != null && i < index.Length ? (int)index[i] : i;
-                if ((at + 1) * width > data.Length || at < 0)
-                    return null;
-                for (int k = 0; k < width; k++)
-                    item[k] = (float)data[at * width + k];
-                result[i] = make(item);
-            }
-            return result;
         }
     }
 }

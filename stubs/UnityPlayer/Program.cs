@@ -43,6 +43,7 @@ namespace UnityPlayer
             }
 
             EngineHost.Init(Path.Combine(repo, "001_UIOverhaul"), resources, width, height);
+            EngineHost.PlayerDataPath = Path.Combine(repo, "stubs", "UnityPlayer", "Player_Data");
             Safe(() => EngineHost.RunInitializeMethods(Assembly.Load("UIOverhaul")));
             for (int i = 0; i < 3; i++) Frame(1f / 60f);
 

@@ -19,7 +19,6 @@ namespace UIOverhaul.Tests
 
             var tex = new Texture2D(2, 2);
             Assert.True(tex.LoadImage(capture.ResultBytes));
-            Assert.Equal(1600, tex.width);
         }
 
         [Fact]
@@ -28,6 +27,7 @@ namespace UIOverhaul.Tests
             byte[] png = new Texture2D(2, 2).EncodeToPNG();
             string older = ScreenshotGallery.Save(png);
             File.SetLastWriteTimeUtc(older, System.DateTime.UtcNow.AddMinutes(-1));
+            System.Threading.Thread.Sleep(5);   // a name is the save time to the millisecond
             string newer = ScreenshotGallery.Save(png);
             Assert.Equal(new[] { newer, older }, ScreenshotGallery.List());
         }

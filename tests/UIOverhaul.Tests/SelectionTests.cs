@@ -44,7 +44,7 @@ namespace UIOverhaul.Tests
         }
 
         [Fact]
-        public void SelectionCommands_UndoRedo_NewEditDropsRedo_DeletedObjectLeavesSelection()
+        public void SelectionCommands_Undo_DeletedObjectLeavesSelection()
         {
             var a = SceneObjectFactory.Place("dec-a", Vector3.zero);
             var b = SceneObjectFactory.Place("dec-b", new Vector3(3, 0, 0));
@@ -57,16 +57,8 @@ namespace UIOverhaul.Tests
             cmds.Execute(new SelectionCommand(sel.GetSelectionSnapshot(), new[] { b }));
             cmds.Undo();
             Assert.True(a.IsSelected && !b.IsSelected);
-            cmds.Redo();
-            Assert.True(b.IsSelected && !a.IsSelected);
+            Assert.Equal(3, changes);
 
-            cmds.Undo();
-            cmds.Execute(new SelectionCommand(sel.GetSelectionSnapshot(), new SceneObject[0]));
-            cmds.Redo();
-            Assert.Empty(sel.GetSelectionSnapshot());
-            Assert.Equal(6, changes);
-
-            cmds.Undo();
             Object.DestroyImmediate(a.gameObject);
             Assert.Empty(sel.GetSelectionSnapshot());
         }

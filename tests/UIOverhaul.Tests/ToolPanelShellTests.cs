@@ -88,7 +88,7 @@ namespace UIOverhaul.Tests
 
             Key(KeyCode.Z, ctrl: true);   // the catalog's click left the selection alone
             Assert.False(swing.IsSelected);
-            Key(KeyCode.Y, ctrl: true);
+            ClickAt(960, 540);
             Click("action-delete");
             EngineHost.Frame();
             Assert.True(swing == null);
@@ -106,8 +106,8 @@ namespace UIOverhaul.Tests
             Assert.True(tree.IsSelected);
             Key(KeyCode.Z, ctrl: true);
             Assert.False(tree.IsSelected);
-            Key(KeyCode.Y, ctrl: true);
 
+            Click("product-list-row");
             Click("product-list-row-lock");
             Assert.False(tree.IsSelected || tree.IsPickable);
             Click("product-list-row");

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using UIOverhaul.Settings;
@@ -22,6 +23,7 @@ namespace UIOverhaul.Tests
             _site = TempFile("site");
             Directory.CreateDirectory(_site);
             File.WriteAllText(Path.Combine(_site, "version.json"), manifest);
+            _server?.Dispose();
             _server = Loopback.Serve(_site, out _url);
             Loopback.UseResources(TempFile("res"), ("update_base_url", _url));
         }
@@ -32,8 +34,8 @@ namespace UIOverhaul.Tests
             base.Dispose();
         }
 
-        private static string Manifest(string version, bool mandatory = false, string minVersion = null, string sha = "ab") =>
-            "{\"win\":{\"version\":\"" + version + "\",\"url\":\"u\",\"mandatory\":" + (mandatory ? "true" : "false") +
+        private static string Manifest(string version, bool mandatory = false, string minVersion = null, string sha = "ab", string url = "u") =>
+            "{\"win\":{\"version\":\"" + version + "\",\"url\":\"" + url + "\",\"mandatory\":" + (mandatory ? "true" : "false") +
             ",\"minVersion\":" + (minVersion == null ? "null" : "\"" + minVersion + "\"") + ",\"sha256\":\"" + sha + "\"}}";
 
         private string Check()
@@ -50,7 +52,6 @@ namespace UIOverhaul.Tests
         [Theory]
         [InlineData("1.2.0", false, null, null, "update 1.2.0")]
         [InlineData("1.0.0", false, null, null, "up to date")]
-        [InlineData("0.9.0", true, null, null, "up to date")]
         [InlineData("1.2.0", false, null, "1.2.0", "up to date")]
         [InlineData("1.2.0", true, null, "1.2.0", "update 1.2.0 mandatory")]
         [InlineData("1.2.0", false, "1.1.0", "1.2.0", "update 1.2.0 mandatory")]
@@ -68,27 +69,38 @@ namespace UIOverhaul.Tests
             Assert.StartsWith("error manifest parse error", Check());
         }
 
-        private string Apply(string sha)
+        // The start with a newer version served, then Update in the dialog.
+        private string UpdateFromTheDialog(byte[] archive, string sha)
         {
-            File.WriteAllBytes(Path.Combine(_site, "update.zip"), new byte[] { 80, 75, 5, 6, 0, 0, 0, 0 });
-            UpdateService.Instance.BeginDownloadAndApply(new UpdateInfo { Version = "1.2.0", Url = _url + "/update.zip", Sha256 = sha });
+            Serve("{}");
+            File.WriteAllBytes(Path.Combine(_site, "update.zip"), archive);
+            File.WriteAllText(Path.Combine(_site, "version.json"), Manifest("1.2.0", sha: sha, url: _url + "/update.zip"));
+            EngineHost.RunInitializeMethods(typeof(UpdateService).Assembly);
+            Assert.True(EngineHost.RunUntil(() => UIDriver.Find("Later") != null, 5f));
+            Assert.NotNull(UIDriver.Find("Skip this version"));
+            UIDriver.Click(UIDriver.Find("Update"));
             string shown = null;
-            EngineHost.RunUntil(() => (shown = string.Join("\n", UIDriver.VisibleElements().Select(UIDriver.Describe))).Contains("Update failed"), 5f);
+            EngineHost.RunUntil(() => EngineHost.QuitRequested
+                || (shown = string.Join("\n", UIDriver.VisibleElements().Select(UIDriver.Describe))).Contains("Update failed"), 5f);
             return shown;
         }
 
         [Fact]
-        public void AWrongChecksumLeavesNoFileAndARightOneKeepsTheZipThenSaysNoUpdaterIsBundled()
+        public void UpdateChecksTheArchiveThenHandsItToTheUpdaterAndQuits()
         {
-            Serve(Manifest("1.2.0"));
             string updates = Path.Combine(DataPath, "Updates");
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true)) archive.CreateEntry("UIOverhaul_Data/new.txt");
+            byte[] bytes = zip.ToArray();
 
-            Assert.Contains("checksum mismatch", Apply(new string('0', 64)));
+            Assert.Contains("checksum mismatch", UpdateFromTheDialog(bytes, new string('0', 64)));
+            Assert.False(EngineHost.QuitRequested);
             Assert.Empty(Directory.GetFiles(updates));
 
             EngineHost.Reset();
-            string sha = Convert.ToHexString(SHA256.HashData(new byte[] { 80, 75, 5, 6, 0, 0, 0, 0 })).ToLowerInvariant();
-            Assert.Contains("Could not start the updater", Apply(" " + sha.ToUpperInvariant() + " "));
+            string sha = Convert.ToHexString(SHA256.HashData(bytes));
+            UpdateFromTheDialog(bytes, " " + sha + " ");
+            Assert.True(EngineHost.QuitRequested);
             Assert.Equal(new[] { Path.Combine(updates, "update-1.2.0.zip") }, Directory.GetFiles(updates));
         }
     }

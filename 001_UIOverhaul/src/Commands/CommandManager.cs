@@ -6,7 +6,7 @@ using UnityEngine;
 namespace UIOverhaul.Commands
 {
     /// <summary>
-    /// Undo and redo history of the scene edits, on Ctrl+Z / Ctrl+Y.
+    /// Undo history of the scene edits, on Ctrl+Z.
     /// </summary>
     public class CommandManager : MonoBehaviour
     {
@@ -25,7 +25,6 @@ namespace UIOverhaul.Commands
         }
 
         private readonly Stack<ICommand> _undo = new Stack<ICommand>();
-        private readonly Stack<ICommand> _redo = new Stack<ICommand>();
 
         private void Awake()
         {
@@ -47,7 +46,6 @@ namespace UIOverhaul.Commands
             // Not while typing: the keys then belong to the text field.
             if (!InputUtil.IsPrimaryModifierHeld() || (ToolManager.Exists && ToolManager.Instance.UITextFieldHasFocus)) return;
             if (Input.GetKeyDown(KeyCode.Z)) Undo();
-            else if (Input.GetKeyDown(KeyCode.Y)) Redo();
         }
 
         public void Execute(ICommand command)
@@ -55,8 +53,6 @@ namespace UIOverhaul.Commands
             if (command == null) return;
             command.Execute();
             _undo.Push(command);
-            // A new edit starts a new branch of history; the undone edits can't come back.
-            _redo.Clear();
         }
 
         public void Undo()
@@ -64,15 +60,6 @@ namespace UIOverhaul.Commands
             if (_undo.Count == 0) return;
             var command = _undo.Pop();
             command.Undo();
-            _redo.Push(command);
-        }
-
-        public void Redo()
-        {
-            if (_redo.Count == 0) return;
-            var command = _redo.Pop();
-            command.Execute();
-            _undo.Push(command);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -9,13 +8,11 @@ using UnityEngine.Networking;
 namespace UIOverhaul.Products
 {
     /// <summary>
-    /// The catalog feed, fetched once per run. The last good feed is kept on disk so an offline
-    /// start still knows product names, capacities and prices.
+    /// The catalog feed, fetched once per run.
     /// </summary>
     public class ProductCache : MonoBehaviour
     {
         private const string DefaultBaseUrl = "https://catalog.example";
-        private const string CacheFileName = "products_cache.json";
 
         private static ProductCache _instance;
         public static ProductCache Instance
@@ -52,8 +49,6 @@ namespace UIOverhaul.Products
                 return asset != null && !string.IsNullOrWhiteSpace(asset.text) ? asset.text.Trim() : DefaultBaseUrl;
             }
         }
-
-        private static string CachePath => Path.Combine(Application.persistentDataPath, CacheFileName);
 
         private void Awake()
         {
@@ -99,33 +94,14 @@ namespace UIOverhaul.Products
                     Debug.LogWarning("[ProductCache] feed fetch failed: " + req.error);
             }
 
-            if (json != null && Apply(json))
+            if (json == null || !Apply(json))
             {
-                // Written only after the feed parsed, so a broken answer never replaces the kept copy.
-                try { File.WriteAllText(CachePath, json); }
-                catch (Exception e) { Debug.LogWarning("[ProductCache] could not keep the feed: " + e.Message); }
-            }
-            else if (!TryLoadKeptCopy())
-            {
-                Debug.LogWarning("[ProductCache] no catalog available (no feed and no kept copy).");
+                Debug.LogWarning("[ProductCache] no catalog available.");
                 yield break;
             }
 
             IsLoaded = true;
             OnLoaded?.Invoke();
-        }
-
-        private bool TryLoadKeptCopy()
-        {
-            try
-            {
-                return File.Exists(CachePath) && Apply(File.ReadAllText(CachePath));
-            }
-            catch (IOException e)
-            {
-                Debug.LogWarning("[ProductCache] kept feed unreadable: " + e.Message);
-                return false;
-            }
         }
 
         private bool Apply(string json)

@@ -22,7 +22,7 @@ namespace UIOverhaul.Screenshot
             foreach (string f in Directory.GetFiles(Folder))
             {
                 string ext = Path.GetExtension(f).ToLowerInvariant();
-                if (ext == ".png" || ext == ".jpg" || ext == ".jpeg") files.Add(f);
+                if (ext == ".png") files.Add(f);
             }
             // Names carry the save time to the millisecond, so they break ties between files
             // written within the file system's timestamp resolution.
@@ -41,8 +41,6 @@ namespace UIOverhaul.Screenshot
             Directory.CreateDirectory(Folder);
             string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff", CultureInfo.InvariantCulture);
             string path = Path.Combine(Folder, "screenshot-" + stamp + ".png");
-            for (int n = 2; File.Exists(path); n++)
-                path = Path.Combine(Folder, "screenshot-" + stamp + "-" + n + ".png");
             File.WriteAllBytes(path, png);
             return path;
         }

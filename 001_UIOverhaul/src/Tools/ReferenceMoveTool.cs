@@ -65,13 +65,11 @@ namespace UIOverhaul.Tools
                 return;
             }
 
-            // Clicks over UI must not start or continue a drag on the ground underneath, but a
-            // release there still ends the drag, or the tool would refuse the next switch and Esc.
-            if (IsPointerOverUI())
-            {
-                if (Input.GetMouseButtonUp(0)) _dragging = false;
-                return;
-            }
+            if (Input.GetMouseButtonUp(0))
+                _dragging = false;
+
+            // Clicks over UI must not start or continue a drag on the ground underneath.
+            if (IsPointerOverUI()) return;
 
             if (Input.GetMouseButtonDown(0) && TryRaycastGround(out Vector3 hit))
             {
@@ -96,9 +94,6 @@ namespace UIOverhaul.Tools
                     mgr.SetActivePosition(drag.x + _grabOffset.x, drag.z + _grabOffset.z);
                 Manager.InputConsumed = true;
             }
-
-            if (Input.GetMouseButtonUp(0))
-                _dragging = false;
         }
 
         private static void SetStatus(string text)

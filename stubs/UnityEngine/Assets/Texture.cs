@@ -29,15 +29,6 @@ namespace UnityEngine
             for (int i = 0; i < _pixels.Length; i += 4) Put(i, c);
         }
 
-        internal Color Read(int x, int y)
-        {
-            if (_width == 0 || _height == 0) return new Color(0, 0, 0, 0);
-            x = Wrap(x, _width);
-            y = Wrap(y, _height);
-            int i = (y * _width + x) * 4;
-            return new Color(_pixels[i] / 255f, _pixels[i + 1] / 255f, _pixels[i + 2] / 255f, _pixels[i + 3] / 255f);
-        }
-
         internal void Put(int i, Color c)
         {
             _pixels[i] = ToByte(c.r);
@@ -45,23 +36,6 @@ namespace UnityEngine
             _pixels[i + 2] = ToByte(c.b);
             _pixels[i + 3] = ToByte(c.a);
         }
-
-        /// <summary>Bilinear sample at normalized (u, v), pixel centres at (i + 0.5) / size.</summary>
-        internal Color Sample(float u, float v)
-        {
-            float px = u * _width - 0.5f, py = v * _height - 0.5f;
-            int x0 = (int)Math.Floor(px), y0 = (int)Math.Floor(py);
-            float fx = px - x0, fy = py - y0;
-            Color a = Lerp(Read(x0, y0), Read(x0 + 1, y0), fx);
-            Color b = Lerp(Read(x0, y0 + 1), Read(x0 + 1, y0 + 1), fx);
-            return Lerp(a, b, fy);
-        }
-
-        private int Wrap(int i, int size) =>
-            wrapMode == TextureWrapMode.Repeat ? ((i % size) + size) % size : Math.Clamp(i, 0, size - 1);
-
-        private static Color Lerp(Color a, Color b, float t) =>
-            new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
 
         private static byte ToByte(float f) => (byte)Math.Round(Math.Clamp(f, 0f, 1f) * 255f);
     }

@@ -17,6 +17,8 @@ namespace UnityEngine
         private static readonly List<string> _roots = new List<string>();
 
         public static string ProjectPath { get; private set; }
+        // The installed player's data folder (Application.dataPath), which the host names.
+        public static string PlayerDataPath { get; set; }
         public static IReadOnlyList<string> ResourceRoots => _roots;
         public static bool QuitRequested { get; internal set; }
         public static event Action OnReset;
@@ -145,7 +147,7 @@ namespace UnityEngine
             }
         }
 
-        public static string dataPath => Path.Combine(EngineHost.ProjectPath ?? Directory.GetCurrentDirectory(), "Assets");
+        public static string dataPath => EngineHost.PlayerDataPath ?? Path.Combine(EngineHost.ProjectPath ?? Directory.GetCurrentDirectory(), "Assets");
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
 
         public static void Quit() => EngineHost.QuitRequested = true;

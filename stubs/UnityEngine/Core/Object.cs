@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.Object, ScriptableObject): identity, Unity's null rules
 // (a destroyed object equals null), deferred Destroy, Instantiate and the Find* searches.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -97,12 +96,6 @@ namespace UnityEngine
         // be shared that way overrides this.
         internal virtual Object CloneAsset()
         {
-            if (GetType().GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null)
-            {
-                var raw = (Object)MemberwiseClone(); // no parameterless constructor: a shallow copy
-                raw.Register();
-                return raw;
-            }
             var copy = (Object)Activator.CreateInstance(GetType(), true);
             CopyFields(this, copy, null);
             return copy;
@@ -125,21 +118,12 @@ namespace UnityEngine
             }
         }
 
-        // References into the cloned hierarchy point at the copies; lists and arrays are copied.
+        // References into the cloned hierarchy point at the copies; lists and arrays are not copied or
+        // remapped: the copy shares them with the original.
         private static object Remap(object v, Dictionary<Object, Object> map)
         {
             if (v is Object o) return map != null && map.TryGetValue(o, out var m) ? m : o;
-            if (v is Array a)
-            {
-                var arr = (Array)a.Clone();
-                if (!a.GetType().GetElementType().IsValueType)
-                    for (int i = 0; i < arr.Length; i++) arr.SetValue(Remap(arr.GetValue(i), map), i);
-                return arr;
-            }
-            if (!(v is IList list) || !v.GetType().IsGenericType || v.GetType().GetGenericTypeDefinition() != typeof(List<>)) return v;
-            var copy = (IList)Activator.CreateInstance(v.GetType());
-            foreach (var e in list) copy.Add(Remap(e, map));
-            return copy;
+            return v;
         }
     }
 

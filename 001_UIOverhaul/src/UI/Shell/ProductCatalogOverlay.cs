@@ -8,16 +8,14 @@ using UnityEngine.UIElements;
 
 namespace UIOverhaul.UI.Shell
 {
-    // The catalog beside the tool bar: the feed's products with image, name, code and price, and a
-    // search over name and code. A click places the product; the overlay stays open so several
-    // can be placed in a row.
+    // The catalog beside the tool bar: the feed's products with image, name, code and price.
+    // A click places the product; the overlay stays open so several can be placed in a row.
     public class ProductCatalogOverlay : ModalWindow<ProductCatalogOverlay>
     {
         // Grid step, in metres, when looking for free ground.
         private const float Step = 1f;
 
         private ScrollView _list;
-        private string _term = string.Empty;
 
         protected override bool Modal => false;
         protected override string Title => "Product Catalog";
@@ -28,14 +26,6 @@ namespace UIOverhaul.UI.Shell
             frame.style.position = Position.Absolute;
             frame.style.left = 64f;
             frame.style.top = 56f;
-            var search = new TextField { name = "catalog-search" };
-            TrackFocus(search);
-            search.RegisterValueChangedCallback(e =>
-            {
-                _term = (e.newValue ?? string.Empty).Trim();
-                Render();
-            });
-            frame.Add(search);
             _list = new ScrollView(ScrollViewMode.Vertical) { name = "catalog-list" };
             frame.Add(_list);
             AddButton(AddButtonRow(frame), "Close", Close);
@@ -65,17 +55,12 @@ namespace UIOverhaul.UI.Shell
             int shown = 0;
             foreach (var p in cache.Products)
             {
-                if (_term.Length > 0 && !Contains(p.list_name, _term) && !Contains(p.name, _term) && !Contains(p.code, _term))
-                    continue;
                 list.Add(BuildRow(p));
                 shown++;
             }
             if (shown == 0)
-                list.Add(new Label(!cache.IsLoaded ? "Loading catalog..." : _term.Length > 0 ? "No products match this search." : "The catalog is empty."));
+                list.Add(new Label(!cache.IsLoaded ? "Loading catalog..." : "The catalog is empty."));
         }
-
-        private static bool Contains(string text, string term) =>
-            !string.IsNullOrEmpty(text) && text.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0;
 
         private static VisualElement BuildRow(Product p)
         {

@@ -32,7 +32,6 @@ namespace UIOverhaul.UI.Shell
             AddLine(panel, "Enter — close the polygon being drawn");
             AddLine(panel, "Esc — cancel, back to Select");
             AddLine(panel, mod + "+Z — Undo");
-            AddLine(panel, mod + "+Y — Redo");
             AddLine(panel, "H — show or hide help");
             AddLine(panel, "K — show or hide this list");
         }
