@@ -33,11 +33,7 @@ namespace UIOverhaul.Tests
         {
             var first = new Overlay();
             OverlayManager.Instance.Register(first);
-            ErrorDialog.Show("Error", "Something");
-            Assert.Equal(1, first.Dismissed);
-
             OverlayManager.Instance.Register(new Overlay());
-            Assert.Null(UIDriver.Find("Something"));
             Assert.Equal(1, first.Dismissed);
         }
     }

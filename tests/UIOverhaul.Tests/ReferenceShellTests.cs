@@ -141,7 +141,7 @@ namespace UIOverhaul.Tests
         {
             SignIn();
             Menu("Import from Satellite...");
-            Assert.True(EngineHost.RunUntil(() => UIDriver.Find("Add to Scene").enabledSelf));
+            Assert.True(EngineHost.RunUntil(() => UIDriver.Find("Add to Scene").enabledInHierarchy));
             UIDriver.Type("41.1, 29.05");
             Click("Search");
             Assert.True(EngineHost.RunUntil(() => UIDriver.Find("Centre 41.1, 29.05 · zoom 17") != null));
@@ -150,10 +150,14 @@ namespace UIOverhaul.Tests
             Assert.True(EngineHost.RunUntil(() => Begins("Could not download the satellite image:")));
             Click("OK");
 
-            Menu("Import from Satellite...");
+            // An error shows above the panel; the panel stays, usable, with the typed query.
+            UIDriver.Click(UIDriver.VisibleElements().OfType<TextField>().Last());
             UIDriver.Type("Main Street 1, Springfield");
             UIDriver.SendKey(KeyCode.Return);
             Assert.True(EngineHost.RunUntil(() => Begins("Network error while looking up the address:")));
+            Click("OK");
+            Assert.True(Shown("Main Street 1, Springfield"));
+            Assert.True(UIDriver.Find("Search").enabledInHierarchy && UIDriver.Find("Add to Scene").enabledInHierarchy);
             Assert.False(ReferenceImageManager.Instance.HasAnyImage);
         }
     }

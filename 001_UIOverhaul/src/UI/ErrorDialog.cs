@@ -8,7 +8,7 @@ namespace UIOverhaul.UI
     /// Modal message with an OK button, for failures the user has to know about. One dialog
     /// exists; a second Show replaces the text of the first.
     /// </summary>
-    public class ErrorDialog : MonoBehaviour, IDismissable
+    public class ErrorDialog : MonoBehaviour
     {
         private static ErrorDialog _instance;
 
@@ -63,8 +63,6 @@ namespace UIOverhaul.UI
             if (_isVisible && Input.GetKeyDown(KeyCode.Escape)) Close();
         }
 
-        void IDismissable.Dismiss() => Close();
-
         private void ShowInternal(string title, string message)
         {
             _titleLabel.text = string.IsNullOrEmpty(title) ? "Error" : title;
@@ -77,7 +75,6 @@ namespace UIOverhaul.UI
                 SyncTheme(_shell.CurrentTheme);
                 _shell.OnThemeChanged += SyncTheme;
             }
-            OverlayManager.Instance.Register(this);
             _isVisible = true;
             _root.style.display = DisplayStyle.Flex;
         }
@@ -85,7 +82,6 @@ namespace UIOverhaul.UI
         private void Close()
         {
             HideInternal();
-            OverlayManager.Instance.Unregister(this);
         }
 
         private void HideInternal()
