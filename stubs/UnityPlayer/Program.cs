@@ -24,14 +24,14 @@ namespace UnityPlayer
         public static int Main(string[] args)
         {
             var resources = new List<string>();
-            int width = 1920, height = 1080;
+            string scene = null;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--resources" && i + 1 < args.Length) resources.Add(Path.GetFullPath(args[++i]));
-                else if (args[i] == "--screen" && i + 1 < args.Length && TryParseSize(args[++i], out width, out height)) { }
+                else if (args[i] == "--scene" && i + 1 < args.Length && args[i + 1] == "landadex") scene = args[++i];
                 else
                 {
-                    Console.Error.WriteLine("usage: UnityPlayer [--resources DIR]... [--screen WxH]");
+                    Console.Error.WriteLine("usage: UnityPlayer [--resources DIR]... [--scene landadex]");
                     return 2;
                 }
             }
@@ -42,9 +42,11 @@ namespace UnityPlayer
                 return 2;
             }
 
-            EngineHost.Init(Path.Combine(repo, "001_UIOverhaul"), resources, width, height);
+            EngineHost.Init(Path.Combine(repo, "001_UIOverhaul"), resources);
             EngineHost.PlayerDataPath = Path.Combine(repo, "stubs", "UnityPlayer", "Player_Data");
-            Safe(() => EngineHost.RunInitializeMethods(Assembly.Load("UIOverhaul")));
+            // The test scene instead of the planner's start, as the player loads another scene.
+            if (scene != null) Safe(LandaDexScene.Load);
+            else Safe(() => EngineHost.RunInitializeMethods(Assembly.Load("UIOverhaul")));
             for (int i = 0; i < 3; i++) Frame(1f / 60f);
 
             // Between commands frames keep running in real time, as the player does while nobody types.
@@ -151,13 +153,6 @@ namespace UnityPlayer
             for (; dir != null; dir = Path.GetDirectoryName(dir))
                 if (File.Exists(Path.Combine(dir, "UIOverhaul.slnx"))) return dir;
             return null;
-        }
-
-        private static bool TryParseSize(string s, out int w, out int h)
-        {
-            var p = s.ToLowerInvariant().Split('x');
-            w = h = 0;
-            return p.Length == 2 && int.TryParse(p[0], out w) && int.TryParse(p[1], out h) && w > 0 && h > 0;
         }
 
         private static bool TryFloat(string s, out float f) =>

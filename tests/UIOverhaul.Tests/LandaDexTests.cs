@@ -1,58 +1,55 @@
-using LandaDex;
+using System;
+using System.IO;
+using System.Linq;
 using LandaDex.Commands;
 using UnityEngine;
+using UnityPlayer;
 using Xunit;
 
 namespace UIOverhaul.Tests
 {
+    /// <summary>The LandaDex test scene as the host sets it up with --scene landadex.</summary>
     public class LandaDexTests : EngineTest
     {
-        [Fact]
-        public void TheSpawnKeySpawnsACopyAndUndoRemovesIt()
+        private static void Press(KeyCode key)
         {
-            var prefab = new GameObject("Crate");
-            var trigger = new GameObject("Trigger").AddComponent<SpawnObjectCommandTest>();
-            trigger.prefabToSpawn = prefab;
-            trigger.SpawnKey = KeyCode.Space;
-
-            Input.SetKey(KeyCode.Space, true);
+            Input.SetKey(key, true);
             EngineHost.Frame();
-            Input.SetKey(KeyCode.Space, false);
-            Assert.NotNull(GameObject.Find("Crate(Clone)"));
-
-            NewCommandManager.instance.Undo();
-            EngineHost.Frame();
-            Assert.Null(GameObject.Find("Crate(Clone)"));
-        }
-
-        private static void ClickAt(Vector3 screen)
-        {
-            Input.SetMousePosition(screen);
-            Input.SetMouseButton(0, true);
-            EngineHost.Frame();
-            Input.SetMouseButton(0, false);
+            Input.SetKey(key, false);
             EngineHost.Frame();
         }
 
-        [Fact]
-        public void AClickOnAnObjectSelectsItAndAClickOnNothingDeselects()
+        private static void ClickAt(float x, float y)
         {
-            var camGo = new GameObject("Main Camera") { tag = "MainCamera" };
-            camGo.AddComponent<Camera>();
-            camGo.transform.position = new Vector3(0f, 10f, 0f);
-            camGo.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
-            var box = new GameObject("Box");
-            box.AddComponent<BoxCollider>();
-            var input = new GameObject("Input").AddComponent<UserInput>();
-            new GameObject("Trigger").AddComponent<CommandManagerTests>()._Input = input;
+            Input.SetMousePosition(new Vector3(x, y, 0f));
+            Press(KeyCode.Mouse0);
+        }
 
-            ClickAt(new Vector3(Screen.width / 2f, Screen.height / 2f, 0f));
-            Assert.Same(box, input.SelectedObject);
+        [Fact]
+        public void ClicksSelectAndDeselectAndF5SpawnsCopiesThatUndoRemoves()
+        {
+            var log = new StringWriter();
+            var stdout = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                LandaDexScene.Load();
+                ClickAt(636f, 540f);
+                ClickAt(1284f, 540f);
+                ClickAt(960f, 900f);
+                Press(KeyCode.F5);
+                Press(KeyCode.F5);
+                NewCommandManager.instance.Undo();
+                EngineHost.Frame();   // the copy goes at the end of this frame
+                EngineHost.Frame();
+            }
+            finally { Console.SetOut(stdout); }
 
-            ClickAt(new Vector3(5f, 5f, 0f));
-            Assert.Null(input.SelectedObject);
-            NewCommandManager.instance.Undo();
-            Assert.Same(box, input.SelectedObject);
+            Assert.Equal(new[]
+            {
+                "[LandaDex] selected: Box A", "[LandaDex] selected: Box B", "[LandaDex] selected: nothing",
+                "[LandaDex] copies: 1", "[LandaDex] copies: 2", "[LandaDex] copies: 1",
+            }, log.ToString().Split(Environment.NewLine).Where(l => l.StartsWith("[LandaDex]")));
         }
     }
 }

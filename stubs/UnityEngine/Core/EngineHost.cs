@@ -24,14 +24,12 @@ namespace UnityEngine
         public static event Action OnReset;
         public static event Action OnLateFrame;
 
-        public static void Init(string projectPath, IEnumerable<string> extraResourceRoots = null, int screenWidth = 1920, int screenHeight = 1080)
+        public static void Init(string projectPath, IEnumerable<string> extraResourceRoots = null)
         {
             ProjectPath = Path.GetFullPath(projectPath);
             _roots.Clear();
             _roots.Add(Path.Combine(ProjectPath, "Resources"));
             if (extraResourceRoots != null) _roots.AddRange(extraResourceRoots.Select(Path.GetFullPath));
-            Screen.width = screenWidth;
-            Screen.height = screenHeight;
             // The "  key: value" lines of Unity's settings asset.
             string file = Path.Combine(ProjectPath, "ProjectSettings", "ProjectSettings.asset");
             var settings = new Dictionary<string, string>();
@@ -121,8 +119,8 @@ namespace UnityEngine
 
     public static partial class Screen
     {
-        public static int width { get; internal set; } = 1920;
-        public static int height { get; internal set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static partial class Application

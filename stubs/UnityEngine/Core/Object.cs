@@ -9,6 +9,7 @@ using System.Threading;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None = 0 }
+    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 
     public partial class Object
     {
@@ -76,6 +77,8 @@ namespace UnityEngine
         private static Object[] Snapshot() { lock (_live) return _live.Values.OrderBy(o => o._id).ToArray(); }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindAll(typeof(T)).Cast<T>().ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+            => FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include).Cast<T>().ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => (T)FindAll(typeof(T)).FirstOrDefault();
 
         internal static IEnumerable<Object> FindAll(Type type, bool includeInactive = false) => Snapshot().Where(o => type.IsInstanceOfType(o) && !IsNull(o)
