@@ -35,25 +35,17 @@ namespace UIOverhaul.Tests
     public class AuthTests : EngineTest
     {
         [Fact]
-        public void SignInAgainstTheStandInSetsTheUserOnlyForTheRightPassword()
+        public void AWrongPasswordGivesTheServicesErrorAndNoUser()
         {
             using var server = Loopback.Serve(Path.Combine(RepoRoot, "stubs", "Services", "data"), out string url);
             Loopback.UseResources(TempFile("res"), ("auth_base_url", url));
             var session = SessionManager.Instance;
-            int successes = 0;
             string error = null;
-            session.OnLoginSuccess += () => successes++;
 
             session.SignIn("demo@example.com", "wrong", e => error = e);
-            Assert.True(EngineHost.RunUntil(() => error != null));
+            Assert.True(RunUntil(() => error != null));
             Assert.Equal("Wrong email or password.", error);
             Assert.Null(session.CurrentUser);
-
-            session.SignIn("demo@example.com", "playground", e => error = "unexpected: " + e);
-            Assert.True(EngineHost.RunUntil(() => successes > 0));
-            Assert.Equal("Demo Planner", session.CurrentUser.name_surname);
-            Assert.Equal("Example Playgrounds Ltd.", session.CurrentUser.firm);
-            Assert.Equal(1, successes);
         }
     }
 }

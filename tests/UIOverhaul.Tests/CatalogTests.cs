@@ -18,7 +18,7 @@ namespace UIOverhaul.Tests
             ImageCache.Instance.RequestSprite("file://" + png, s => first = s);
             ImageCache.Instance.RequestSprite("file://" + png, s => second = s);
             ImageCache.Instance.RequestSprite("file://" + TempFile("none.png"), s => { missing = s; missingAnswered = true; });
-            Assert.True(EngineHost.RunUntil(() => first != null && second != null && missingAnswered, 5f));
+            Assert.True(RunUntil(() => first != null && second != null && missingAnswered, 5f));
             Assert.Same(first, second);
             Assert.Equal(3, (int)first.rect.width);
             Assert.Null(missing);

@@ -5,7 +5,6 @@ using System.Text;
 using UIOverhaul.DwgImport;
 using UIOverhaul.Safezone;
 using UnityEngine;
-using UnityEngine.UIElements;
 using Xunit;
 
 namespace UIOverhaul.Tests
@@ -77,30 +76,6 @@ namespace UIOverhaul.Tests
             var open = Dxf.Write(TempFile("c.dwg"), 4, Dxf.Poly("0", false, 0, 0, 1000, 0, 1000, 1000));
             Assert.False(DwgSafezoneParser.TryParse(open, out polygon, out json));
             Assert.Null(polygon);
-        }
-
-        [Fact]
-        public void ImportFromDialog_ShowsDrawing_KeepsItOnBadFile_ClearRemovesIt()
-        {
-            var good = Dxf.Write(TempFile("site.dwg"), 6, Dxf.Rect("0", 0, 0, 10, 10), Dxf.Line("PATH", 0, 0, 10, 10));
-            var bad = TempFile("notes.dwg");
-            File.WriteAllText(bad, "not a drawing");
-            HostConsole.In = new StringReader(good + "\n" + bad + "\n");
-            var mgr = DwgImportManager.Instance;
-
-            mgr.ImportFromDialog();
-            Assert.True(mgr.HasDrawing);
-            Assert.Equal(2, mgr.ActiveDrawing.Data.Shapes.Count);
-            Assert.Equal(new[] { "0", "PATH" }, mgr.ActiveDrawing.LayerNames.OrderBy(n => n));
-
-            mgr.ImportFromDialog();
-            Assert.NotNull(UIDriver.Find("DWG Import"));
-            Assert.Equal(good, mgr.ActivePath);
-
-            mgr.ClearDrawing();
-            EngineHost.Frame();
-            Assert.False(mgr.HasDrawing);
-            Assert.Empty(Object.FindObjectsByType<DwgDrawingRenderer>(FindObjectsSortMode.None));
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -38,6 +40,22 @@ namespace UIOverhaul.Tests
         private static string FindRoot([CallerFilePath] string source = "")
         {
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source), "..", ".."));
+        }
+
+        /// <summary>Frames paced by the real clock, for downloads and timed coroutines; false on time-out.</summary>
+        protected static bool RunUntil(Func<bool> condition, float timeoutSeconds = 10f)
+        {
+            var clock = Stopwatch.StartNew();
+            double last = 0;
+            while (!condition())
+            {
+                if (clock.Elapsed.TotalSeconds >= timeoutSeconds) return false;
+                Thread.Sleep(5);
+                double now = clock.Elapsed.TotalSeconds;
+                EngineHost.Frame((float)(now - last));
+                last = now;
+            }
+            return true;
         }
 
         /// <summary>A temporary file path inside this test's data folder.</summary>

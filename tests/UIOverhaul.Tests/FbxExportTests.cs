@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using TriLibCore;
 using UIOverhaul.Export.FbxBridge;
 using UnityEngine;
@@ -12,7 +13,7 @@ namespace UIOverhaul.Tests
         {
             var mesh = new Mesh { name = name + "Mesh" };
             mesh.vertices = new[] { new Vector3(0, 0, 0), new Vector3(0, 1, 0), new Vector3(1, 1, 0), new Vector3(1, 0, 0), new Vector3(1, 0, 1) };
-            mesh.uv = new[] { Vector2.zero, Vector2.up, Vector2.one, Vector2.right, Vector2.one };
+            mesh.uv = new[] { Vector2.zero, new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0), new Vector2(1, 1) };
             mesh.subMeshCount = subMeshes;
             mesh.SetTriangles(new[] { 0, 1, 2, 0, 2, 3 }, 0);
             if (subMeshes > 1)
@@ -32,19 +33,18 @@ namespace UIOverhaul.Tests
         public void ExportWritesTheHierarchyMirroredAndReadsBack()
         {
             var root = new GameObject("ExportRoot");
-            GameObject child = MeshObject("Child", root.transform, 1, Color.red);
+            GameObject child = MeshObject("Child", root.transform, 1, new Color(1, 0, 0));
             child.transform.localPosition = new Vector3(2, 1, 3);
-            GameObject grandchild = MeshObject("Grandchild", child.transform, 2, Color.green, Color.blue);
+            GameObject grandchild = MeshObject("Grandchild", child.transform, 2, new Color(0, 1, 0), new Color(0, 0, 1));
             string path = TempFile("scene.fbx");
 
             Assert.True(RuntimeFbxExporter.Export(root, path));
 
             GameObject read = AssetLoader.LoadModelFromFileNoThread(path, null, null, AssetLoader.CreateDefaultLoaderOptions(), null, false).RootGameObject;
-            Assert.Equal(1, read.transform.childCount);
-            Transform c = read.transform.GetChild(0);
+            Transform c = read.transform.Cast<Transform>().Single();
             Assert.Equal("Child", c.name);
             Assert.Equal(-2f, c.localPosition.x);
-            Transform g = c.GetChild(0);
+            Transform g = c.Cast<Transform>().Single();
             Assert.Equal("Grandchild", g.name);
             Mesh cm = c.GetComponent<MeshFilter>().sharedMesh, gm = g.GetComponent<MeshFilter>().sharedMesh;
             Assert.Equal(5, cm.vertexCount);
@@ -61,7 +61,7 @@ namespace UIOverhaul.Tests
         {
             Assert.False(RuntimeFbxExporter.Export(null, TempFile("null.fbx")));
             var root = new GameObject("Root");
-            MeshObject("Child", root.transform, 1, Color.red);
+            MeshObject("Child", root.transform, 1, new Color(1, 0, 0));
             Assert.False(RuntimeFbxExporter.Export(root, Path.Combine(DataPath, "missing", "scene.fbx")));
         }
     }

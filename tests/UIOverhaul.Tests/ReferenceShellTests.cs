@@ -68,8 +68,8 @@ namespace UIOverhaul.Tests
             HostConsole.In = new StringReader(Png("site.png", 200, 100) + "\n");
             Menu("Import & Calibrate Image...");
             // The handles start at 30% and 70% of the 200 px image; the first goes to 10%: 120 px apart.
-            var handle = UIDriver.VisibleElements().OfType<Image>().First(i => i.image != null)
-                .Children().First(c => c.pickingMode == PickingMode.Position);
+            var picture = UIDriver.VisibleElements().OfType<Image>().First(i => i.image != null);
+            var handle = UIDriver.VisibleElements().First(c => c.parent == picture && c.pickingMode == PickingMode.Position);
             var at = handle.worldBound.center;
             UIDriver.PointerDown(new Vector2(at.x, Screen.height - at.y));
             UIDriver.PointerMove(new Vector2(at.x - 132f, Screen.height - at.y));
@@ -141,20 +141,20 @@ namespace UIOverhaul.Tests
         {
             SignIn();
             Menu("Import from Satellite...");
-            Assert.True(EngineHost.RunUntil(() => UIDriver.Find("Add to Scene").enabledInHierarchy));
+            Assert.True(RunUntil(() => UIDriver.Find("Add to Scene").enabledInHierarchy));
             UIDriver.Type("41.1, 29.05");
             Click("Search");
-            Assert.True(EngineHost.RunUntil(() => UIDriver.Find("Centre 41.1, 29.05 · zoom 17") != null));
+            Assert.True(RunUntil(() => UIDriver.Find("Centre 41.1, 29.05 · zoom 17") != null));
 
             Click("Add to Scene");
-            Assert.True(EngineHost.RunUntil(() => Begins("Could not download the satellite image:")));
+            Assert.True(RunUntil(() => Begins("Could not download the satellite image:")));
             Click("OK");
 
             // An error shows above the panel; the panel stays, usable, with the typed query.
             UIDriver.Click(UIDriver.VisibleElements().OfType<TextField>().Last());
             UIDriver.Type("Main Street 1, Springfield");
             UIDriver.SendKey(KeyCode.Return);
-            Assert.True(EngineHost.RunUntil(() => Begins("Network error while looking up the address:")));
+            Assert.True(RunUntil(() => Begins("Network error while looking up the address:")));
             Click("OK");
             Assert.True(Shown("Main Street 1, Springfield"));
             Assert.True(UIDriver.Find("Search").enabledInHierarchy && UIDriver.Find("Add to Scene").enabledInHierarchy);

@@ -14,8 +14,11 @@ namespace UIOverhaul.Tests
         private static List<Vector2> Rect(float x0, float y0, float x1, float y1) =>
             new List<Vector2> { new Vector2(x0, y0), new Vector2(x1, y0), new Vector2(x1, y1), new Vector2(x0, y1) };
 
-        private static Rect BoxOf(List<Vector2> p) => UnityEngine.Rect.MinMaxRect(
-            p.Min(v => v.x), p.Min(v => v.y), p.Max(v => v.x), p.Max(v => v.y));
+        private static Rect BoxOf(List<Vector2> p)
+        {
+            float x = p.Min(v => v.x), y = p.Min(v => v.y);
+            return new UnityEngine.Rect(x, y, p.Max(v => v.x) - x, p.Max(v => v.y) - y);
+        }
 
         [Fact]
         public void ARotatedModelGetsTheSwappedRotation()

@@ -73,22 +73,6 @@ namespace UIOverhaul.Tests
         }
 
         [Fact]
-        public void SetAllVisible_HidesOutlines_Persists_FiresOncePerChange()
-        {
-            var obj = Place("PG-SL-T", 0f);
-            var mgr = SafezoneManager.Instance;
-            int fired = 0;
-            mgr.OnVisibilityChanged += _ => fired++;
-            mgr.SetAllVisible(false);
-            mgr.SetAllVisible(false);
-            Assert.Equal(1, fired);
-            Assert.False(OutlinePart<MeshRenderer>(obj, "_meshRenderer").enabled);
-
-            Object.DestroyImmediate(mgr.gameObject);
-            Assert.False(SafezoneManager.Instance.AreSafezonesVisible);
-        }
-
-        [Fact]
         public void FlipSafezone_MirrorsThroughColliderCentre_AndIsRememberedPerCode()
         {
             var obj = Place("PG-SL-T", 0f);

@@ -14,7 +14,7 @@ namespace UIOverhaul.Tests
             SatelliteMapService.GeoResult? found = null;
             SatelliteMapService.Instance.Geocode("10, 200", r => found = r, e => error = e);
             Assert.Null(error);
-            Assert.True(EngineHost.RunUntil(() => error != null));
+            Assert.True(RunUntil(() => error != null));
             Assert.StartsWith("Network error", error);
             Assert.Null(found);
         }

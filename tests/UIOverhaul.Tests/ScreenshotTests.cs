@@ -15,7 +15,7 @@ namespace UIOverhaul.Tests
             bool done = false;
             IEnumerator Run() { yield return capture.CaptureTopDown(); done = true; }
             capture.StartCoroutine(Run());
-            Assert.True(EngineHost.RunUntil(() => done, 5f));
+            Assert.True(RunUntil(() => done, 5f));
 
             var tex = new Texture2D(2, 2);
             Assert.True(tex.LoadImage(capture.ResultBytes));

@@ -1,3 +1,4 @@
+using System.Linq;
 using UIOverhaul.Settings;
 using UIOverhaul.Utilities;
 using UnityEngine;
@@ -34,7 +35,7 @@ namespace UIOverhaul.Tests
         public void TheOriginMarkerFollowsItsSetting()
         {
             OriginMarkerController.Init();
-            var marker = GameObject.Find("[OriginMarker]");
+            var marker = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Single(t => t.name == "[OriginMarker]").gameObject;
             Assert.True(marker.activeSelf);
             SettingsService.Instance.ShowOriginMarker = false;
             Assert.False(marker.activeSelf);

@@ -30,7 +30,7 @@ namespace UIOverhaul.Tests
             Click("login-password");
             UIDriver.Type("playground");
             Click("Sign in");
-            Assert.True(EngineHost.RunUntil(() => AppShell.Instance.IsShellVisible));
+            Assert.True(RunUntil(() => AppShell.Instance.IsShellVisible));
         }
 
         protected static void Click(string nameOrText) => UIDriver.Click(UIDriver.Find(nameOrText));

@@ -23,7 +23,7 @@ namespace UIOverhaul.Tests
             Click(tool);
             foreach (var item in items)
             {
-                Assert.True(EngineHost.RunUntil(() => Shown(item)));
+                Assert.True(RunUntil(() => Shown(item)));
                 Click(item);
             }
             Click("Close");
@@ -142,7 +142,7 @@ namespace UIOverhaul.Tests
             Assert.True(UIOverhaul.AIRender.AIRenderOverlay.Instance.IsVisible);
             Click("Close");
             Click("tool-screenshot");
-            Assert.True(EngineHost.RunUntil(() => UIDriver.VisibleElements().OfType<Label>().Any(l => l.text.StartsWith("Saved to the gallery:"))));
+            Assert.True(RunUntil(() => UIDriver.VisibleElements().OfType<Label>().Any(l => l.text.StartsWith("Saved to the gallery:"))));
             Click("Close");
             Click("tool-gallery");
             Assert.True(Shown("1 screenshot(s), newest first."));
@@ -153,7 +153,7 @@ namespace UIOverhaul.Tests
                 HostConsole.In = new StringReader(TempFile(file) + "\n");
                 Click("tool-export3d");
                 Click(item);
-                Assert.True(EngineHost.RunUntil(() => File.Exists(TempFile(file))));
+                Assert.True(RunUntil(() => File.Exists(TempFile(file))));
             }
         }
 

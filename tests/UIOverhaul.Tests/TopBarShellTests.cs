@@ -44,7 +44,7 @@ namespace UIOverhaul.Tests
 
             Fill("login-password", "playground");
             Click("Sign in");
-            Assert.True(EngineHost.RunUntil(() => AppShell.Instance.IsShellVisible && ProductCache.Instance.IsLoaded));
+            Assert.True(RunUntil(() => AppShell.Instance.IsShellVisible && ProductCache.Instance.IsLoaded));
             Assert.True(Shown("New Project") && !Shown("login-email"));
         }
 
@@ -73,7 +73,7 @@ namespace UIOverhaul.Tests
             var swing = SceneObjectFactory.Place("PG-SW-2", Vector3.zero);
             SafezoneManager.Instance.FlipSafezone(swing);
             SceneObjectFactory.Place("PG-SL-T", Vector3.one * 3).IsPickable = false;
-            GroundAreaManager.Instance.Add(new GroundArea.GroundArea(new[] { Vector2.zero, Vector2.right, Vector2.one }, default));
+            GroundAreaManager.Instance.Add(new GroundArea.GroundArea(new[] { Vector2.zero, new Vector2(1, 0), new Vector2(1, 1) }, default));
             File.WriteAllBytes(TempFile("r.png"), new Texture2D(4, 2).EncodeToPNG());
             ReferenceImageManager.Instance.AddImage(TempFile("r.png"), 8f, 4f);
             string dxf = Dxf.Write(TempFile("site.dwg"), 6, Dxf.Rect("SITE", 0, 0, 20, 10));
@@ -113,7 +113,7 @@ namespace UIOverhaul.Tests
         {
             SignIn();
             Menu("Export PDF", null, TempFile("plain"));
-            Assert.True(EngineHost.RunUntil(() => File.Exists(TempFile("plain.pdf"))));
+            Assert.True(RunUntil(() => File.Exists(TempFile("plain.pdf"))));
 
             ScreenshotGallery.Save(new Texture2D(37, 23).EncodeToPNG());
             Menu("Export PDF", "Cancel", TempFile("never"));
@@ -121,7 +121,7 @@ namespace UIOverhaul.Tests
 
             Menu("Export PDF", null, TempFile("cover.pdf"));
             UIDriver.Click(UIDriver.VisibleElements().First(e => e.ClassListContains("pdf-picker-item")));
-            Assert.True(EngineHost.RunUntil(() => File.Exists(TempFile("cover.pdf"))));
+            Assert.True(RunUntil(() => File.Exists(TempFile("cover.pdf"))));
             Assert.Contains("/Width 37", File.ReadAllText(TempFile("cover.pdf")));
         }
 
@@ -146,7 +146,7 @@ namespace UIOverhaul.Tests
 
         private static string[] UpdateButtons()
         {
-            Assert.True(EngineHost.RunUntil(() => Shown("[UpdateDialog]")));
+            Assert.True(RunUntil(() => Shown("[UpdateDialog]")));
             return UIDriver.VisibleElements().SkipWhile(e => e.name != "[UpdateDialog]").OfType<Button>().Select(b => b.text).ToArray();
         }
 

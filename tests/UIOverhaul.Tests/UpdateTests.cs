@@ -45,7 +45,7 @@ namespace UIOverhaul.Tests
                 info => outcome = "update " + info.Version + (info.Mandatory ? " mandatory" : ""),
                 () => outcome = "up to date",
                 e => outcome = "error " + e);
-            Assert.True(EngineHost.RunUntil(() => outcome != null, 5f));
+            Assert.True(RunUntil(() => outcome != null, 5f));
             return outcome;
         }
 
@@ -76,11 +76,11 @@ namespace UIOverhaul.Tests
             File.WriteAllBytes(Path.Combine(_site, "update.zip"), archive);
             File.WriteAllText(Path.Combine(_site, "version.json"), Manifest("1.2.0", sha: sha, url: _url + "/update.zip"));
             EngineHost.RunInitializeMethods(typeof(UpdateService).Assembly);
-            Assert.True(EngineHost.RunUntil(() => UIDriver.Find("Later") != null, 5f));
+            Assert.True(RunUntil(() => UIDriver.Find("Later") != null, 5f));
             Assert.NotNull(UIDriver.Find("Skip this version"));
             UIDriver.Click(UIDriver.Find("Update"));
             string shown = null;
-            EngineHost.RunUntil(() => EngineHost.QuitRequested
+            RunUntil(() => EngineHost.QuitRequested
                 || (shown = string.Join("\n", UIDriver.VisibleElements().Select(UIDriver.Describe))).Contains("Update failed"), 5f);
             return shown;
         }

@@ -2,11 +2,9 @@
 // a test calls instead of Unity's player; Time, Screen, Application and Debug are what scripts read.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 
 namespace UnityEngine
 {
@@ -69,24 +67,6 @@ namespace UnityEngine
             Coroutine.RunAll(true);
             Object.FlushDestroys();
             Input.EndFrame();
-        }
-
-        public static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
-
-        // Frames paced by the real clock, for downloads and timed coroutines.
-        public static bool RunUntil(Func<bool> condition, float timeoutSeconds = 10f)
-        {
-            var clock = Stopwatch.StartNew();
-            double last = 0;
-            while (!condition())
-            {
-                if (clock.Elapsed.TotalSeconds >= timeoutSeconds) return false;
-                Thread.Sleep(5);
-                double now = clock.Elapsed.TotalSeconds;
-                Frame((float)(now - last));
-                last = now;
-            }
-            return true;
         }
 
         public static void Reset()

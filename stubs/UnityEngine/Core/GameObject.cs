@@ -41,8 +41,6 @@ namespace UnityEngine
             if (!(c is Transform)) Component._scripts.Add(c);
         }
 
-        public static GameObject Find(string name) => (GameObject)FindAll(typeof(GameObject)).FirstOrDefault(o => o.name == name);
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type componentType)

@@ -35,9 +35,6 @@ namespace UnityEngine
 
         private static float Div(float a, float b) => b == 0f ? a : a / b;
 
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
-
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
 
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
@@ -59,8 +56,6 @@ namespace UnityEngine
         public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 localEulerAngles => _localRotation.eulerAngles;
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
-
-        public Vector3 forward => rotation * Vector3.forward;
 
         public Matrix4x4 localToWorldMatrix
         {

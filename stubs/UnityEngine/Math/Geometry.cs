@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
 
-        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 
         public Vector2 position => new Vector2(x, y);
         public Vector2 size => new Vector2(width, height);

@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         public float distance { get; internal set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public partial class Collider : Component

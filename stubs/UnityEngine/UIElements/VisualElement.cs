@@ -71,7 +71,6 @@ namespace UnityEngine.UIElements
         private VisualElement CC => contentContainer ?? this;
         public void Add(VisualElement child) { if (CC == this) InsertChild(_children.Count, child); else CC.Add(child); }
         public void Clear() { var cc = CC; while (cc._children.Count > 0) cc.RemoveChild(cc._children[^1]); }
-        public IEnumerable<VisualElement> Children() => CC._children;
         public void RemoveFromHierarchy() => _parent?.RemoveChild(this);
         public bool Contains(VisualElement child) { for (var e = child; e != null; e = e._parent) if (e == this) return true; return false; }
 
@@ -133,7 +132,6 @@ namespace UnityEngine.UIElements
         public IEnumerable<string> GetClasses() => _classes;
 
         // ---- state ----
-        public bool enabledSelf => _enabledSelf;
         public bool enabledInHierarchy => _enabledSelf && (_parent == null || _parent.enabledInHierarchy);
         public void SetEnabled(bool value) { _enabledSelf = value; EnableInClassList("unity-disabled", !value); }
         public bool visible => Val(style.visibility, Visibility.Visible) == Visibility.Visible;
