@@ -24,11 +24,11 @@ namespace UnityPlayer
         public static int Main(string[] args)
         {
             var resources = new List<string>();
-            string scene = null;
+            bool landadex = false;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--resources" && i + 1 < args.Length) resources.Add(Path.GetFullPath(args[++i]));
-                else if (args[i] == "--scene" && i + 1 < args.Length && args[i + 1] == "landadex") scene = args[++i];
+                else if (args[i] == "--scene" && i + 1 < args.Length && args[i + 1] == "landadex") { landadex = true; i++; }
                 else
                 {
                     Console.Error.WriteLine("usage: UnityPlayer [--resources DIR]... [--scene landadex]");
@@ -45,7 +45,7 @@ namespace UnityPlayer
             EngineHost.Init(Path.Combine(repo, "001_UIOverhaul"), resources);
             EngineHost.PlayerDataPath = Path.Combine(repo, "stubs", "UnityPlayer", "Player_Data");
             // The test scene instead of the planner's start, as the player loads another scene.
-            if (scene != null) Safe(LandaDexScene.Load);
+            if (landadex) Safe(LandaDexScene.Load);
             else Safe(() => EngineHost.RunInitializeMethods(Assembly.Load("UIOverhaul")));
             for (int i = 0; i < 3; i++) Frame(1f / 60f);
 

@@ -125,7 +125,7 @@ namespace UnityEngine
             }
         }
 
-        public static string dataPath => EngineHost.PlayerDataPath ?? Path.Combine(EngineHost.ProjectPath ?? Directory.GetCurrentDirectory(), "Assets");
+        public static string dataPath => EngineHost.PlayerDataPath;
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
 
         public static void Quit() => EngineHost.QuitRequested = true;
