@@ -1,11 +1,13 @@
 // Stand-in for the program's online services (sign-in and the catalog feed): POST /login answers
 // the matching user's profile from data/users.json, GET serves the files of the data folder.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
+using StbImageWriteSharp;
 
 namespace Services
 {
@@ -44,6 +46,16 @@ namespace Services
             if (req.HttpMethod == "POST" && path == "/login")
             {
                 Login(ctx);
+                return;
+            }
+            if (req.HttpMethod == "GET" && path == "/maps/api/geocode/json")
+            {
+                Geocode(ctx);
+                return;
+            }
+            if (req.HttpMethod == "GET" && path == "/maps/api/staticmap")
+            {
+                StaticMap(ctx);
                 return;
             }
             string file = Path.GetFullPath(Path.Combine(_dataDir, path.TrimStart('/')));
@@ -91,6 +103,55 @@ namespace Services
                 return;
             }
             Reply(ctx, 401, "application/json", Error("Wrong email or password."));
+        }
+
+        // Stand-in for the map service that SatelliteMapService calls, in the shapes it reads. The
+        // geocoder knows only the places in data/geocode.json; the key is passed on and not checked,
+        // since the stand-in has no accounts.
+        private void Geocode(HttpListenerContext ctx)
+        {
+            string address = ctx.Request.QueryString["address"]?.Trim();
+            if (string.IsNullOrEmpty(address))
+            {
+                Reply(ctx, 200, "application/json", JsonSerializer.SerializeToUtf8Bytes(
+                    new { status = "INVALID_REQUEST", error_message = "Invalid request. Missing the 'address' parameter." }));
+                return;
+            }
+            using var places = JsonDocument.Parse(File.ReadAllText(Path.Combine(_dataDir, "geocode.json")));
+            foreach (var place in places.RootElement.EnumerateArray())
+            {
+                if (!string.Equals(place.GetProperty("address").GetString(), address, StringComparison.OrdinalIgnoreCase)) continue;
+                var location = new { lat = place.GetProperty("lat").GetDouble(), lng = place.GetProperty("lng").GetDouble() };
+                var result = new { formatted_address = place.GetProperty("formatted_address").GetString(), geometry = new { location } };
+                Reply(ctx, 200, "application/json", JsonSerializer.SerializeToUtf8Bytes(new { status = "OK", results = new[] { result } }));
+                return;
+            }
+            Reply(ctx, 200, "application/json", JsonSerializer.SerializeToUtf8Bytes(new { status = "ZERO_RESULTS", results = new object[0] }));
+        }
+
+        // A renderer's stand-in: a PNG of the asked size times scale in one plain colour, no imagery.
+        private static void StaticMap(HttpListenerContext ctx)
+        {
+            var q = ctx.Request.QueryString;
+            string[] center = (q["center"] ?? "").Split(',');
+            string[] size = (q["size"] ?? "").Split('x');
+            if (center.Length != 2 || size.Length != 2
+                || !double.TryParse(center[0], NumberStyles.Float, CultureInfo.InvariantCulture, out _)
+                || !double.TryParse(center[1], NumberStyles.Float, CultureInfo.InvariantCulture, out _)
+                || !int.TryParse(q["zoom"], out _)
+                || !int.TryParse(size[0], out int w) || !int.TryParse(size[1], out int h) || w <= 0 || h <= 0)
+            {
+                Reply(ctx, 400, "application/json", Error("Expected center=LAT,LNG, zoom=Z and size=WxH."));
+                return;
+            }
+            int scale = int.TryParse(q["scale"], out int s) && s > 0 ? s : 1;
+            w *= scale;
+            h *= scale;
+            var pixels = new byte[w * h * 3];
+            for (int i = 0; i < pixels.Length; i += 3) { pixels[i] = 96; pixels[i + 1] = 112; pixels[i + 2] = 80; }
+            using var png = new MemoryStream();
+            new ImageWriter().WritePng(pixels, w, h, ColorComponents.RedGreenBlue, png);
+            Reply(ctx, 200, "image/png", png.ToArray());
         }
 
         private static byte[] Error(string message) => JsonSerializer.SerializeToUtf8Bytes(new { error = message });

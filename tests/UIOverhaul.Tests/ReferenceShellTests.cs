@@ -137,28 +137,41 @@ namespace UIOverhaul.Tests
         }
 
         [Fact]
-        public void SatelliteImportGoesToTypedCoordinatesAndShowsTheServicesErrors()
+        public void SatelliteImportGoesToCoordinatesOrAnAddressAddsTheCentredAreaAndShowsTheServicesErrors()
         {
             SignIn();
+            string site = Directory.CreateDirectory(TempFile("maps")).FullName;
+            File.WriteAllText(Path.Combine(site, "geocode.json"), "[{\"address\":\"Buckingham Palace, London\"," +
+                "\"formatted_address\":\"Buckingham Palace, London SW1A 1AA, UK\",\"lat\":51.50073,\"lng\":-0.12463}]");
+            using var maps = Loopback.Serve(site, out string url);
+            Loopback.UseResources(TempFile("res"), ("maps_base_url", url));
             Menu("Import from Satellite...");
             Assert.True(RunUntil(() => UIDriver.Find("Add to Scene").enabledInHierarchy));
             UIDriver.Type("41.1, 29.05");
             Click("Search");
             Assert.True(RunUntil(() => UIDriver.Find("Centre 41.1, 29.05 · zoom 17") != null));
 
-            Click("Add to Scene");
-            Assert.True(RunUntil(() => Begins("Could not download the satellite image:")));
-            Click("OK");
-
-            // An error shows above the panel; the panel stays, usable, with the typed query.
             UIDriver.Click(UIDriver.VisibleElements().OfType<TextField>().Last());
-            UIDriver.Type("Main Street 1, Springfield");
+            UIDriver.Type("Buckingham Palace, London");
             UIDriver.SendKey(KeyCode.Return);
-            Assert.True(RunUntil(() => Begins("Network error while looking up the address:")));
+            Assert.True(RunUntil(() => Shown("Buckingham Palace, London SW1A 1AA, UK")));
+            Assert.True(RunUntil(() => Shown("Centre 51.50073, -0.12463 · zoom 17")));
+            Click("Add to Scene");
+            Assert.True(RunUntil(() => ReferenceImageManager.Instance.HasAnyImage));
+            Assert.False(Shown("Import from Satellite"));
+            float side = (float)(1280 * SatelliteMapService.MetresPerPixel(51.50073, 17));
+            Assert.Equal(0f, Vector2.Distance(new Vector2(side, side), ReferenceImageManager.Instance.ActiveImage.WorldSize), 4);
+
+            // An error shows above the reopened panel; the panel stays, usable, with the typed query.
+            Menu("Import from Satellite...");
+            Assert.True(RunUntil(() => UIDriver.Find("Add to Scene").enabledInHierarchy));
+            UIDriver.Type("Main Street 1, Springfield");
+            Click("Search");
+            Assert.True(RunUntil(() => Shown("No location found for that address.")));
             Click("OK");
             Assert.True(Shown("Main Street 1, Springfield"));
             Assert.True(UIDriver.Find("Search").enabledInHierarchy && UIDriver.Find("Add to Scene").enabledInHierarchy);
-            Assert.False(ReferenceImageManager.Instance.HasAnyImage);
+            Assert.Single(ReferenceImageManager.Instance.Images);
         }
     }
 }

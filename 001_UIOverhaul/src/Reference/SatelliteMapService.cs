@@ -13,6 +13,7 @@ namespace UIOverhaul.Reference
     /// </summary>
     public class SatelliteMapService : MonoBehaviour
     {
+        private const string DefaultBaseUrl = "https://maps.googleapis.com";
         private const string ApiKey = "YOUR_GOOGLE_MAPS_API_KEY";
         private const int TileSize = 640;
         /// <summary>
@@ -64,6 +65,16 @@ namespace UIOverhaul.Reference
             }
         }
 
+        // Read as UpdateService reads update_base_url; each use is one request, so not cached.
+        private static string BaseUrl
+        {
+            get
+            {
+                var asset = Resources.Load<TextAsset>("maps_base_url");
+                return asset != null && !string.IsNullOrWhiteSpace(asset.text) ? asset.text.Trim() : DefaultBaseUrl;
+            }
+        }
+
         void Awake()
         {
             if (_instance != null && _instance != this) { Destroy(gameObject); return; }
@@ -92,7 +103,7 @@ namespace UIOverhaul.Reference
         {
             // The address is URL-escaped, so commas, spaces and non-ASCII text survive the query
             // string.
-            string url = "https://maps.googleapis.com/maps/api/geocode/json?address=" + UnityWebRequest.EscapeURL(address) + "&key=" + ApiKey;
+            string url = BaseUrl.TrimEnd('/') + "/maps/api/geocode/json?address=" + UnityWebRequest.EscapeURL(address) + "&key=" + ApiKey;
             using (var req = UnityWebRequest.Get(url))
             {
                 yield return req.SendWebRequest();
@@ -150,7 +161,7 @@ namespace UIOverhaul.Reference
         {
             // InvariantCulture keeps a dot as the decimal separator whatever the machine locale.
             string center = string.Format(CultureInfo.InvariantCulture, "{0},{1}", lat, lng);
-            string url = "https://maps.googleapis.com/maps/api/staticmap"
+            string url = BaseUrl.TrimEnd('/') + "/maps/api/staticmap"
                 + string.Format("?center={0}&zoom={1}&size={2}x{3}", center, zoom, TileSize, TileSize)
                 + string.Format("&scale={0}&maptype=satellite&key={1}", Scale, ApiKey);
 

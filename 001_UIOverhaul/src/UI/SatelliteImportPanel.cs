@@ -367,6 +367,7 @@ namespace UIOverhaul.UI
         void ResetState()
         {
             _busy = false;
+            _searchBtn.SetEnabled(true);
             _textureBound = false;
             _addressInput.SetValueWithoutNotify(string.Empty);
             _mapImage.image = null;
