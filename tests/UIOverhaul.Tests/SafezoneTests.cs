@@ -150,20 +150,39 @@ namespace UIOverhaul.Tests
         }
 
         [Fact]
-        public void RunTrial_AppendsRowsUnderOneHeader_FailedDownloadRow()
+        public void RunTrial_DownloadsEachFbx_MeasuresItAgainstItsDwg_UnderOneHeader()
         {
-            // The download's target is a folder, so it fails before any request is sent.
-            var work = Directory.CreateDirectory(TempFile("work")).FullName;
-            Directory.CreateDirectory(Path.Combine(work, "swing.fbx"));
-            var doc = TempFile("trial.md");
-            SafezoneRotationAudit.RunTrial(new[] { "PG-1" }, new[] { "swing" }, null, work, DataPath, doc, 5);
-            var result = SafezoneRotationAudit.RunTrial(new[] { "PG-2" }, new[] { "swing" }, null, work, DataPath, doc, 5);
+            string site = Directory.CreateDirectory(TempFile("site")).FullName;
+            using var storage = Loopback.Serve(site, out string url);
+            Loopback.UseResources(TempFile("res"), ("storage_base_url", url));
 
-            Assert.StartsWith("done: ok=0 flagged=0 failed=1", result);
+            // A 4 m by 1 m slab, turned by a yaw of 30 degrees; the stand-in loader keeps the file's
+            // right-handed axes, so its footprint reads 30 degrees from +X.
+            var root = new GameObject("root");
+            var slab = new GameObject("slab");
+            slab.transform.SetParent(root.transform, false);
+            slab.transform.localRotation = Quaternion.Euler(0f, 30f, 0f);
+            var corners = new Vector3[8];
+            for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) == 0 ? -2f : 2f, (i & 2) == 0 ? 0f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f);
+            slab.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = corners, triangles = new[] { 0, 1, 3, 0, 3, 2, 4, 6, 7, 4, 7, 5 } };
+            string fbx = Directory.CreateDirectory(Path.Combine(site, "storage", "product", "slab")).FullName;
+            Assert.True(UIOverhaul.Export.FbxBridge.RuntimeFbxExporter.Export(root, Path.Combine(fbx, "slab-3d.fbx")));
+            // The drawing's model: a 4000 by 1000 mm rectangle turned 20 degrees, inside its safezone.
+            Dxf.Write(Path.Combine(site, "slab.dwg"), 4, Dxf.Rect("0", -4000, -4000, 4000, 4000),
+                Dxf.Poly("MODEL", true, -1708.4f, -1153.9f, 2050.4f, 214.2f, 1708.4f, 1153.9f, -2050.4f, -214.2f));
+
+            var work = TempFile("work");
+            var doc = TempFile("trial.md");
+            string[] codes = { "PG-SLAB", "PG-GONE" }, slugs = { "slab", "gone" };
+            var result = SafezoneRotationAudit.RunTrial(codes, slugs, "token", work, site, doc, 5);
+            SafezoneRotationAudit.RunTrial(codes, slugs, "token", work, site, doc, 15);
+
+            Assert.StartsWith("done: ok=1 flagged=1 failed=1", result);
             var lines = File.ReadAllLines(doc);
             Assert.Single(lines, l => l.StartsWith("# "));
-            Assert.StartsWith("| PG-1 | - | - | - | - | - | - | - | DOWNLOAD FAILED", lines[^2]);
-            Assert.StartsWith("| PG-2 |", lines[^1]);
+            Assert.StartsWith("| PG-SLAB | 10.00 | 30.00 | 20.00 | 4.00 | 4.00 | yes | **YES** | fbx ", lines[^4]);
+            Assert.StartsWith("| PG-GONE | - | - | - | - | - | - | - | DOWNLOAD FAILED", lines[^3]);
+            Assert.StartsWith("| PG-SLAB | 10.00 | 30.00 | 20.00 | 4.00 | 4.00 | yes | no | fbx ", lines[^2]);
         }
     }
 }

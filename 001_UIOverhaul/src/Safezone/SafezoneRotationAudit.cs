@@ -17,6 +17,18 @@ namespace UIOverhaul.Safezone
     /// </summary>
     public static class SafezoneRotationAudit
     {
+        private const string DefaultBaseUrl = "https://alvobex.example";
+
+        // Read as UpdateService reads update_base_url; each use is one request, so not cached.
+        private static string BaseUrl
+        {
+            get
+            {
+                var asset = Resources.Load<TextAsset>("storage_base_url");
+                return asset != null && !string.IsNullOrWhiteSpace(asset.text) ? asset.text.Trim() : DefaultBaseUrl;
+            }
+        }
+
         /// <summary>
         /// Result of measuring one FBX footprint; ok is set only after every step succeeds,
         /// otherwise error says why and the numeric fields stay at their defaults.
@@ -286,7 +298,7 @@ namespace UIOverhaul.Safezone
             {
                 string code = codes[i];
                 string slug = slugs[i];
-                string fbxUrl = "https://alvobex.example/storage/product/" + slug + "/" + slug + "-3d.fbx";
+                string fbxUrl = BaseUrl.TrimEnd('/') + "/storage/product/" + slug + "/" + slug + "-3d.fbx";
                 string dwgPath = Path.Combine(dwgDir, slug + ".dwg");
                 string fbxPath = Path.Combine(workDir, slug + ".fbx");
 
