@@ -3,6 +3,7 @@ using System.Collections;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UIOverhaul.Utilities;
 using UnityEngine.Networking;
 
 namespace UIOverhaul.Auth
@@ -36,15 +37,7 @@ namespace UIOverhaul.Auth
 
         public event Action OnLoginSuccess;
 
-        // Read as UpdateService reads update_base_url; each use is one request, so not cached.
-        private static string BaseUrl
-        {
-            get
-            {
-                var asset = Resources.Load<TextAsset>("auth_base_url");
-                return asset != null && !string.IsNullOrWhiteSpace(asset.text) ? asset.text.Trim() : DefaultBaseUrl;
-            }
-        }
+        private static string BaseUrl => BaseUrlSetting.Read("auth_base_url", DefaultBaseUrl);
 
         private void Awake()
         {

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using UnityEngine;
+using UIOverhaul.Utilities;
 using UnityEngine.Networking;
 
 namespace UIOverhaul.Products
@@ -40,15 +41,7 @@ namespace UIOverhaul.Products
         public IReadOnlyList<Product> Products => _products;
         public bool IsLoaded { get; private set; }
 
-        // Read as UpdateService reads update_base_url; each use is one request, so not cached.
-        private static string BaseUrl
-        {
-            get
-            {
-                var asset = Resources.Load<TextAsset>("catalog_base_url");
-                return asset != null && !string.IsNullOrWhiteSpace(asset.text) ? asset.text.Trim() : DefaultBaseUrl;
-            }
-        }
+        private static string BaseUrl => BaseUrlSetting.Read("catalog_base_url", DefaultBaseUrl);
 
         private void Awake()
         {

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Globalization;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using UIOverhaul.Utilities;
 using UnityEngine.Networking;
 
 namespace UIOverhaul.Reference
@@ -65,15 +66,7 @@ namespace UIOverhaul.Reference
             }
         }
 
-        // Read as UpdateService reads update_base_url; each use is one request, so not cached.
-        private static string BaseUrl
-        {
-            get
-            {
-                var asset = Resources.Load<TextAsset>("maps_base_url");
-                return asset != null && !string.IsNullOrWhiteSpace(asset.text) ? asset.text.Trim() : DefaultBaseUrl;
-            }
-        }
+        private static string BaseUrl => BaseUrlSetting.Read("maps_base_url", DefaultBaseUrl);
 
         void Awake()
         {

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using UnityEngine;
+using UIOverhaul.Utilities;
 
 namespace UIOverhaul.Safezone
 {
@@ -19,15 +20,7 @@ namespace UIOverhaul.Safezone
     {
         private const string DefaultBaseUrl = "https://alvobex.example";
 
-        // Read as UpdateService reads update_base_url; each use is one request, so not cached.
-        private static string BaseUrl
-        {
-            get
-            {
-                var asset = Resources.Load<TextAsset>("storage_base_url");
-                return asset != null && !string.IsNullOrWhiteSpace(asset.text) ? asset.text.Trim() : DefaultBaseUrl;
-            }
-        }
+        private static string BaseUrl => BaseUrlSetting.Read("storage_base_url", DefaultBaseUrl);
 
         /// <summary>
         /// Result of measuring one FBX footprint; ok is set only after every step succeeds,
