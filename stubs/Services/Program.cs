@@ -1,5 +1,6 @@
-// Stand-in for the program's online services (sign-in and the catalog feed): POST /login answers
-// the matching user's profile from data/users.json, GET serves the files of the data folder.
+// Stand-in for the program's online services (sign-in, the catalog feed, the update feed, the map
+// service and the product storage): POST /login answers the matching user's profile from
+// data/users.json, GET serves the files of the data folder.
 using System;
 using System.Globalization;
 using System.IO;

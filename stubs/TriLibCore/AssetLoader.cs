@@ -1,7 +1,9 @@
 // Stand-in for TriLib's AssetLoader: loads a binary FBX file into a GameObject tree, one child per
 // Model with its local translation, rotation and scale, and a readable Mesh (polygons fanned into
-// triangles, one submesh per material index) on each Model that has a Geometry. Values are taken as
-// the file stores them: no axis, unit or handedness conversion. A file it can't read throws.
+// triangles, one submesh per material index) on each Model that has a Geometry. The file's right-handed
+// axes are brought into the engine's left-handed ones: x negated in translations and vertices, y and z
+// negated in rotations, triangle winding flipped back. No unit or up-axis conversion. A file it can't
+// read throws.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -112,9 +114,9 @@ namespace TriLibCore
                     }
                 }
             }
-            go.transform.localPosition = t;
+            go.transform.localPosition = new Vector3(-t.x, t.y, t.z);
             // FBX's default rotation order applies X, then Y, then Z.
-            go.transform.localRotation = Quaternion.AngleAxis(r.z, Vector3.forward) * Quaternion.AngleAxis(r.y, Vector3.up)
+            go.transform.localRotation = Quaternion.AngleAxis(-r.z, Vector3.forward) * Quaternion.AngleAxis(-r.y, Vector3.up)
                 * Quaternion.AngleAxis(r.x, Vector3.right);
             go.transform.localScale = s;
             return go;
@@ -126,7 +128,7 @@ namespace TriLibCore
             double[] poly = geometry.Child("PolygonVertexIndex")?.Array() ?? new double[0];
             var vertices = new Vector3[pts.Length / 3];
             for (int i = 0; i < vertices.Length; i++)
-                vertices[i] = new Vector3((float)pts[i * 3], (float)pts[i * 3 + 1], (float)pts[i * 3 + 2]);
+                vertices[i] = new Vector3(-(float)pts[i * 3], (float)pts[i * 3 + 1], (float)pts[i * 3 + 2]);
 
             FbxRecord matLayer = geometry.Child("LayerElementMaterial");
             double[] matIndices = matLayer?.Child("Materials")?.Array();
@@ -146,7 +148,7 @@ namespace TriLibCore
                 while (submeshes.Count <= sub)
                     submeshes.Add(new List<int>());
                 for (int k = 1; k + 1 < polygon.Count; k++)
-                    submeshes[sub].AddRange(new[] { polygon[0], polygon[k], polygon[k + 1] });
+                    submeshes[sub].AddRange(new[] { polygon[k + 1], polygon[k], polygon[0] });
                 polygon.Clear();
                 polygonIndex++;
             }

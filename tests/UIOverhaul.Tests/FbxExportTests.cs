@@ -43,17 +43,17 @@ namespace UIOverhaul.Tests
             GameObject read = AssetLoader.LoadModelFromFileNoThread(path, null, null, AssetLoader.CreateDefaultLoaderOptions(), null, false).RootGameObject;
             Transform c = read.transform.Cast<Transform>().Single();
             Assert.Equal("Child", c.name);
-            Assert.Equal(-2f, c.localPosition.x);
+            Assert.Equal(2f, c.localPosition.x);
             Transform g = c.Cast<Transform>().Single();
             Assert.Equal("Grandchild", g.name);
             Mesh cm = c.GetComponent<MeshFilter>().sharedMesh, gm = g.GetComponent<MeshFilter>().sharedMesh;
             Assert.Equal(5, cm.vertexCount);
             Assert.Equal(5, gm.vertexCount);
-            Assert.Equal(-1f, cm.vertices[2].x);
-            Assert.Equal(new[] { 2, 1, 0, 3, 2, 0 }, cm.GetTriangles(0));
+            Assert.Equal(1f, cm.vertices[2].x);
+            Assert.Equal(new[] { 0, 1, 2, 0, 2, 3 }, cm.GetTriangles(0));
             // The material layer carries the second submesh through.
             Assert.Equal(2, gm.subMeshCount);
-            Assert.Equal(new[] { 4, 2, 3 }, gm.GetTriangles(1));
+            Assert.Equal(new[] { 3, 2, 4 }, gm.GetTriangles(1));
         }
 
         [Fact]

@@ -156,8 +156,8 @@ namespace UIOverhaul.Tests
             using var storage = Loopback.Serve(site, out string url);
             Loopback.UseResources(TempFile("res"), ("storage_base_url", url));
 
-            // A 4 m by 1 m slab, turned by a yaw of 30 degrees; the stand-in loader keeps the file's
-            // right-handed axes, so its footprint reads 30 degrees from +X.
+            // A 4 m by 1 m slab, turned by a yaw of 30 degrees, which turns +X to (cos 30, -sin 30): its
+            // footprint lies at -30 degrees, 60 mod 90.
             var root = new GameObject("root");
             var slab = new GameObject("slab");
             slab.transform.SetParent(root.transform, false);
@@ -175,14 +175,14 @@ namespace UIOverhaul.Tests
             var doc = TempFile("trial.md");
             string[] codes = { "PG-SLAB", "PG-GONE" }, slugs = { "slab", "gone" };
             var result = SafezoneRotationAudit.RunTrial(codes, slugs, "token", work, site, doc, 5);
-            SafezoneRotationAudit.RunTrial(codes, slugs, "token", work, site, doc, 15);
+            SafezoneRotationAudit.RunTrial(codes, slugs, "token", work, site, doc, 45);
 
             Assert.StartsWith("done: ok=1 flagged=1 failed=1", result);
             var lines = File.ReadAllLines(doc);
             Assert.Single(lines, l => l.StartsWith("# "));
-            Assert.StartsWith("| PG-SLAB | 10.00 | 30.00 | 20.00 | 4.00 | 4.00 | yes | **YES** | fbx ", lines[^4]);
+            Assert.StartsWith("| PG-SLAB | 40.00 | 60.00 | 20.00 | 4.00 | 4.00 | yes | **YES** | fbx ", lines[^4]);
             Assert.StartsWith("| PG-GONE | - | - | - | - | - | - | - | DOWNLOAD FAILED", lines[^3]);
-            Assert.StartsWith("| PG-SLAB | 10.00 | 30.00 | 20.00 | 4.00 | 4.00 | yes | no | fbx ", lines[^2]);
+            Assert.StartsWith("| PG-SLAB | 40.00 | 60.00 | 20.00 | 4.00 | 4.00 | yes | no | fbx ", lines[^2]);
         }
     }
 }
