@@ -6,7 +6,7 @@ namespace UIOverhaul.Export.FbxBridge
     // LH->RH conversion is done on the export side:
     //   - positions / normals: negate x only
     //   - triangle winding: flipped, to keep faces outward-facing after the x-negation
-    //   - rotation: y and z Euler components negated
+    //   - rotation: y and z Euler components negated, kept in the engine's Z, X, Y order
     //   - scale: unchanged
     public static class RuntimeFbxExporter
     {
@@ -75,9 +75,12 @@ namespace UIOverhaul.Export.FbxBridge
             Vector3 rot = tr.localEulerAngles;
             Vector3 scale = tr.localScale;
 
-            // LH->RH: translation x and rotation y/z are negated.
+            // LH->RH: translation x and rotation y/z are negated. The engine turns by Z, then X,
+            // then Y, so the node says so; FBX's default order is X, Y, Z.
             node.LclTranslation.Set(new FbxDouble3(-pos.x, pos.y, pos.z));
             node.LclRotation.Set(new FbxDouble3(rot.x, -rot.y, -rot.z));
+            node.SetRotationActive(true);
+            node.SetRotationOrder(FbxNode.EPivotSet.eSourcePivot, FbxEuler.EOrder.eOrderZXY);
             node.LclScaling.Set(new FbxDouble3(scale.x, scale.y, scale.z));
 
             MeshFilter mf = tr.GetComponent<MeshFilter>();

@@ -187,7 +187,9 @@ namespace Autodesk.Fbx
                 .Add(new FbxRecord("Properties70")
                     .Add(Vector("Lcl Translation", "Lcl Translation", node.LclTranslation.Get()))
                     .Add(Vector("Lcl Rotation", "Lcl Rotation", node.LclRotation.Get()))
-                    .Add(Vector("Lcl Scaling", "Lcl Scaling", node.LclScaling.Get())));
+                    .Add(Vector("Lcl Scaling", "Lcl Scaling", node.LclScaling.Get()))
+                    .Add("P", "RotationActive", "bool", "", "", node.RotationActive ? 1 : 0)
+                    .Add("P", "RotationOrder", "enum", "", "", (int)node.RotationOrder));
 
         private static FbxRecord Material(long id, FbxSurfaceMaterial material)
         {

@@ -112,12 +112,25 @@ namespace Autodesk.Fbx
         internal readonly List<FbxNode> Children = new List<FbxNode>();
         internal readonly List<FbxSurfaceMaterial> Materials = new List<FbxSurfaceMaterial>();
         internal FbxMesh Mesh;
+        internal bool RotationActive;
+        internal FbxEuler.EOrder RotationOrder = FbxEuler.EOrder.eOrderXYZ;
+
+        public enum EPivotSet { eSourcePivot }
 
         internal FbxNode(string name) : base(name) { }
         public static FbxNode Create(FbxScene scene, string name) => new FbxNode(name);
+        public void SetRotationActive(bool active) => RotationActive = active;
+        // The stand-in's nodes have the source pivot only.
+        public void SetRotationOrder(EPivotSet pivotSet, FbxEuler.EOrder order) => RotationOrder = order;
         public void SetNodeAttribute(FbxMesh mesh) => Mesh = mesh;
         public int AddMaterial(FbxSurfaceMaterial material) { Materials.Add(material); return Materials.Count - 1; }
         public bool AddChild(FbxNode child) { Children.Add(child); return true; }
+    }
+
+    public static class FbxEuler
+    {
+        // The values FBX files store in a Model's RotationOrder.
+        public enum EOrder { eOrderXYZ = 0, eOrderZXY = 4 }
     }
 
     public class FbxSurfaceMaterial : FbxObject

@@ -1,9 +1,9 @@
 // Stand-in for TriLib's AssetLoader: loads a binary FBX file into a GameObject tree, one child per
-// Model with its local translation, rotation and scale, and a readable Mesh (polygons fanned into
-// triangles, one submesh per material index) on each Model that has a Geometry. The file's right-handed
-// axes are brought into the engine's left-handed ones: x negated in translations and vertices, y and z
-// negated in rotations, triangle winding flipped back. No unit or up-axis conversion. A file it can't
-// read throws.
+// Model with its local translation, rotation (in the Model's RotationOrder) and scale, and a readable
+// Mesh (polygons fanned into triangles, one submesh per material index) on each Model that has a
+// Geometry. The file's right-handed axes are brought into the engine's left-handed ones: x negated in
+// translations and vertices, y and z negated in rotations, triangle winding flipped back. No unit or
+// up-axis conversion. A file it can't read throws.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -90,6 +90,9 @@ namespace TriLibCore
             return root;
         }
 
+        // FBX's RotationOrder values, each the order in which the axes turn.
+        private static readonly string[] RotationOrders = { "XYZ", "XZY", "YZX", "YXZ", "ZXY", "ZYX" };
+
         private static GameObject CreateModel(FbxRecord model, Transform parent)
         {
             // Binary FBX names are "name\0\x01Class".
@@ -98,11 +101,14 @@ namespace TriLibCore
             var go = new GameObject(cut >= 0 ? full.Substring(0, cut) : full);
             go.transform.SetParent(parent, false);
             Vector3 t = Vector3.zero, r = Vector3.zero, s = Vector3.one;
+            int order = 0;
             FbxRecord props = model.Child("Properties70");
             if (props != null)
             {
                 foreach (FbxRecord p in props.Children)
                 {
+                    if (p.Str(0) == "RotationOrder" && p.Props.Count > 4)
+                        order = Convert.ToInt32(p.Props[4]);
                     if (p.Props.Count < 7)
                         continue;
                     var v = new Vector3(Convert.ToSingle(p.Props[4]), Convert.ToSingle(p.Props[5]), Convert.ToSingle(p.Props[6]));
@@ -115,9 +121,13 @@ namespace TriLibCore
                 }
             }
             go.transform.localPosition = new Vector3(-t.x, t.y, t.z);
-            // FBX's default rotation order applies X, then Y, then Z.
-            go.transform.localRotation = Quaternion.AngleAxis(-r.z, Vector3.forward) * Quaternion.AngleAxis(-r.y, Vector3.up)
-                * Quaternion.AngleAxis(r.x, Vector3.right);
+            // The turns in the Model's RotationOrder; FBX's default applies X, then Y, then Z.
+            var turns = new Dictionary<char, Quaternion> { ['X'] = Quaternion.AngleAxis(r.x, Vector3.right),
+                ['Y'] = Quaternion.AngleAxis(-r.y, Vector3.up), ['Z'] = Quaternion.AngleAxis(-r.z, Vector3.forward) };
+            Quaternion rotation = Quaternion.identity;
+            foreach (char axis in RotationOrders[order])
+                rotation = turns[axis] * rotation;
+            go.transform.localRotation = rotation;
             go.transform.localScale = s;
             return go;
         }

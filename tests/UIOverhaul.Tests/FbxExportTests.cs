@@ -36,6 +36,7 @@ namespace UIOverhaul.Tests
             GameObject child = MeshObject("Child", root.transform, 1, new Color(1, 0, 0));
             child.transform.localPosition = new Vector3(2, 1, 3);
             GameObject grandchild = MeshObject("Grandchild", child.transform, 2, new Color(0, 1, 0), new Color(0, 0, 1));
+            grandchild.transform.localRotation = Quaternion.Euler(30f, 40f, 50f);
             string path = TempFile("scene.fbx");
 
             Assert.True(RuntimeFbxExporter.Export(root, path));
@@ -46,6 +47,8 @@ namespace UIOverhaul.Tests
             Assert.Equal(2f, c.localPosition.x);
             Transform g = c.Cast<Transform>().Single();
             Assert.Equal("Grandchild", g.name);
+            // Turned about all three axes, it reads back as turned.
+            Assert.Equal(0f, Vector3.Distance(new Vector3(30f, 40f, 50f), g.localEulerAngles), 3);
             Mesh cm = c.GetComponent<MeshFilter>().sharedMesh, gm = g.GetComponent<MeshFilter>().sharedMesh;
             Assert.Equal(5, cm.vertexCount);
             Assert.Equal(5, gm.vertexCount);

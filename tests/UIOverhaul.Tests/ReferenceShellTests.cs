@@ -172,6 +172,13 @@ namespace UIOverhaul.Tests
             Assert.True(Shown("Main Street 1, Springfield"));
             Assert.True(UIDriver.Find("Search").enabledInHierarchy && UIDriver.Find("Add to Scene").enabledInHierarchy);
             Assert.Single(ReferenceImageManager.Instance.Images);
+
+            // A capture cancelled in flight is dropped when it lands; the reopened panel stays open.
+            Click("Add to Scene");
+            UIDriver.Click(UIDriver.VisibleElements().First(e => e.ClassListContains("error-dialog-backdrop")));
+            Menu("Import from Satellite...");
+            Assert.False(RunUntil(() => ReferenceImageManager.Instance.Images.Count > 1, 3f));
+            Assert.True(Shown("Import from Satellite"));
         }
     }
 }

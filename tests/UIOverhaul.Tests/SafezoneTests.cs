@@ -117,6 +117,13 @@ namespace UIOverhaul.Tests
             Assert.True(File.Exists(Path.Combine(SafezoneFileCache.Folder, "Z-2.json")));
 
             Assert.Equal("39.50 40.50 -0.50 0.50", Extent(Place("PG-SL-T", 40f)));
+
+            // Registered already turned, the bounds rectangle stays on the world bounds.
+            var turned = Place("PG-SL-T", 60f);
+            SafezoneManager.Instance.Unregister(turned);
+            turned.transform.rotation = Quaternion.Euler(0f, 45f, 0f);
+            SafezoneManager.Instance.Register(turned, "PG-SL-T");
+            Assert.Equal("59.29 60.71 -0.71 0.71", Extent(turned));
         }
     
         [Fact]

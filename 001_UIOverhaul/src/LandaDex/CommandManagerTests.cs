@@ -17,9 +17,9 @@ namespace LandaDex {
         // Update is called once per frame
         void Update() {
             
-            // SelectKey and DeSelectKey are not read here; only mouse button 0 and touch count
-            // drive selection.
-            if (Input.GetMouseButtonDown(0) || (Input.touchCount == 1 && !UnityEngine.EventSystems.EventSystem.current.IsPointerOverGameObject(Input.GetTouch(0).fingerId)) ) {
+            // SelectKey and DeSelectKey are not read here; only mouse button 0 and a touch's first
+            // frame drive selection, so a held finger selects once.
+            if (Input.GetMouseButtonDown(0) || (Input.touchCount == 1 && Input.GetTouch(0).phase == TouchPhase.Began && !UnityEngine.EventSystems.EventSystem.current.IsPointerOverGameObject(Input.GetTouch(0).fingerId)) ) {
                 _Input.OnSelectOrDeselectObjectPressed();
             }
             

@@ -77,8 +77,8 @@ namespace UIOverhaul.Reference
         }
 
         /// <summary>
-        /// The instance owns its material, texture and object, so all three are destroyed here;
-        /// nulling them makes a repeated call do nothing.
+        /// The instance owns its quad mesh, material, texture and object, so all are destroyed
+        /// here; nulling them makes a repeated call do nothing.
         /// </summary>
         public void Dispose()
         {
@@ -94,6 +94,7 @@ namespace UIOverhaul.Reference
             }
             if (Go != null)
             {
+                Object.Destroy(Go.GetComponent<MeshFilter>().sharedMesh);
                 Object.Destroy(Go);
                 Go = null;
             }

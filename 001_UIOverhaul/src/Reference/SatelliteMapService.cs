@@ -86,7 +86,7 @@ namespace UIOverhaul.Reference
             // looked up later in a coroutine.
             if (TryParseLatLng(query, out var lat, out var lng))
             {
-                onDone?.Invoke(new GeoResult(lat, lng, string.Format("{0:0.#####}, {1:0.#####}", lat, lng)));
+                onDone?.Invoke(new GeoResult(lat, lng, string.Format(CultureInfo.InvariantCulture, "{0:0.#####}, {1:0.#####}", lat, lng)));
                 return;
             }
             StartCoroutine(GeocodeRoutine(query, onDone, onError));

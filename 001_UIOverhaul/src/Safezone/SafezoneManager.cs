@@ -501,19 +501,23 @@ namespace UIOverhaul.Safezone
         {
             var bounds = obj.Bounds;
             var pivot = obj.transform.position;
-            // Values are offsets from the pivot in world axes; at a non-zero yaw TransformToWorld
-            // rotates them again.
+            // Offsets from the pivot in world axes, turned back by the yaw so that TransformToWorld's
+            // rotation lands them on the world bounds again.
             float minX = bounds.min.x - pivot.x;
             float maxX = bounds.max.x - pivot.x;
             float minZ = bounds.min.z - pivot.z;
             float maxZ = bounds.max.z - pivot.z;
+            float yawRad = obj.transform.eulerAngles.y * Mathf.Deg2Rad;
+            float cos = Mathf.Cos(yawRad);
+            float sin = Mathf.Sin(yawRad);
+            Vector2 Local(float x, float z) => new Vector2(x * cos - z * sin, x * sin + z * cos);
 
             return new List<Vector2>
             {
-                new Vector2(minX, minZ),
-                new Vector2(maxX, minZ),
-                new Vector2(maxX, maxZ),
-                new Vector2(minX, maxZ),
+                Local(minX, minZ),
+                Local(maxX, minZ),
+                Local(maxX, maxZ),
+                Local(minX, maxZ),
             };
         }
     }

@@ -172,8 +172,11 @@ namespace UIOverhaul.Safezone
             }
             finally
             {
-                // The loaded hierarchy is destroyed on every exit from the try, including the
-                // no-vertices return, so repeated trials do not pile up objects.
+                // The loaded hierarchy, with the meshes and materials loaded for it, is destroyed
+                // on every exit from the try, including the no-vertices return, so repeated trials
+                // do not pile up objects.
+                foreach (var mf in rootGo.GetComponentsInChildren<MeshFilter>(true)) UnityEngine.Object.DestroyImmediate(mf.sharedMesh);
+                foreach (var mr in rootGo.GetComponentsInChildren<Renderer>(true)) foreach (var mat in mr.sharedMaterials) UnityEngine.Object.DestroyImmediate(mat);
                 UnityEngine.Object.DestroyImmediate(rootGo);
             }
         }

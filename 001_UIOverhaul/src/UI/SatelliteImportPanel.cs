@@ -190,9 +190,10 @@ namespace UIOverhaul.UI
             }
             SetStatus("Looking up address...");
             // The map moves only when geocoding succeeds, and it jumps to DefaultZoom whatever the
-            // current zoom is.
+            // current zoom is. An answer that arrives after this map was closed is dropped.
+            var map = _map;
             SatelliteMapService.Instance.Geocode(query,
-                geo => { SetStatus(geo.FormattedAddress); _map.NavigateTo(geo.Lat, geo.Lng, DefaultZoom); },
+                geo => { if (map != _map) return; SetStatus(geo.FormattedAddress); map.NavigateTo(geo.Lat, geo.Lng, DefaultZoom); },
                 ShowError);
         }
         #endregion
@@ -271,9 +272,12 @@ namespace UIOverhaul.UI
             double lng = _map.Lng;
 
             SetBusy(true, "Capturing satellite image...");
+            // A capture whose session was cancelled (its map closed) is dropped when it lands.
+            var map = _map;
             SatelliteMapService.Instance.FetchSatellite(lat, lng, zoom,
                 result =>
                 {
+                    if (map != _map) { Destroy(result.Texture); return; }
                     // Persist the capture as a PNG, then drive the standard loading path.
                     string pngPath = SavePng(result.PngBytes);
                     // Width and height come from the fetched texture's pixel size times the ground
@@ -303,6 +307,7 @@ namespace UIOverhaul.UI
                 },
                 err =>
                 {
+                    if (map != _map) return;
                     SetBusy(false, null);
                     ShowError(err);
                 });

@@ -57,7 +57,10 @@ namespace UnityEngine
     public partial struct Touch
     {
         public int fingerId { get; }
+        public TouchPhase phase { get; }
     }
+
+    public enum TouchPhase { Began }
 
     // Unity's names and values, for the keys that the program, the LandaDex scene and the README use.
     public enum KeyCode

@@ -185,6 +185,8 @@ namespace UIOverhaul.UI.Shell
 
         private void OnDestroy()
         {
+            // Exists is checked so that shutdown does not create a session just to unsubscribe.
+            if (SessionManager.Exists) SessionManager.Instance.OnLoginSuccess -= OnAuthenticated;
             if (_ownsPanelSettings && panelSettings != null)
                 Destroy(panelSettings);
             if (_instance == this)
