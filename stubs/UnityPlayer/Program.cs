@@ -42,7 +42,7 @@ namespace UnityPlayer
                 return 2;
             }
 
-            EngineHost.Init(Path.Combine(repo, "001_UIOverhaul"), resources);
+            EngineHost.Init(Path.Combine(repo, "UIOverhaul"), resources);
             EngineHost.PlayerDataPath = Path.Combine(repo, "stubs", "UnityPlayer", "Player_Data");
             // The test scene instead of the planner's start, as the player loads another scene.
             if (landadex) Safe(LandaDexScene.Load);

@@ -20,7 +20,7 @@ namespace UIOverhaul.Tests
 
         protected EngineTest()
         {
-            EngineHost.Init(Path.Combine(RepoRoot, "001_UIOverhaul"));
+            EngineHost.Init(Path.Combine(RepoRoot, "UIOverhaul"));
             EngineHost.PlayerDataPath = Path.Combine(RepoRoot, "stubs", "UnityPlayer", "Player_Data");
             EngineHost.Reset();
             DataPath = Path.Combine(Path.GetTempPath(), "uio-test-" + Guid.NewGuid().ToString("N"));
