@@ -133,7 +133,7 @@ namespace UIOverhaul.Tests
                 Dxf.Poly("MODEL", false, 2000, 2000, 5000, 5000, 8000, 8000));
             var d = SafezoneRotationAudit.AnalyzeDwgModel(dwg);
             Assert.True(d.ok, d.error);
-            Assert.Equal(6f, d.modelMm_x, 3);
+            Assert.Equal(6f, d.modelSizeX, 3);
             Assert.Equal(45.0, d.modelAngleDeg, 3);
 
             // A footprint turned by 45 degrees: corners of a 5.66 m by 0.71 m rectangle.

@@ -99,7 +99,7 @@ namespace UIOverhaul.Safezone
 
             // This is written to JSON as modelBoundsReliable. It is true only for geometry-derived
             // bounds, never for dimension-derived ones.
-            bool hasDimensions = hasModelGeom && reliable;
+            bool modelBoundsReliable = hasModelGeom && reliable;
 
             if (hasModelGeom)
             {
@@ -119,7 +119,7 @@ namespace UIOverhaul.Safezone
             json = BuildJsonV2(raw,
                 hasModelGeom ? boundsMin : (Vector2?)null,
                 hasModelGeom ? boundsMax : (Vector2?)null,
-                hasDimensions);
+                modelBoundsReliable);
 
             // Convert mm → Unity (m) and center at geometry bounds
             var dwgCenter = hasModelGeom ? (boundsMin + boundsMax) * 0.5f : ComputeCentroid(raw);

@@ -68,9 +68,9 @@ namespace UIOverhaul.Safezone
 
             // Aspect cannot separate a rotation from its 180° twin, since both give the same size.
             // The margin test below decides within the pair.
-            int angle0, angle90;
-            if (!swap) { angle0 = 0; angle90 = 180; }
-            else       { angle0 = 90; angle90 = 270; }
+            int angle0, angle180;
+            if (!swap) { angle0 = 0; angle180 = 180; }
+            else       { angle0 = 90; angle180 = 270; }
 
             // Uniform scale: don't scale the polygon to fit the target bounds;
             // physical extent is preserved.
@@ -80,7 +80,7 @@ namespace UIOverhaul.Safezone
 
             // ── Transform polygon at both angles ────────────────────────────────
             var cand0 = TransformPolygon(polygonMm, pivotMm, angle0, scale, unityCenter);
-            var cand90 = TransformPolygon(polygonMm, pivotMm, angle90, scale, unityCenter);
+            var cand180 = TransformPolygon(polygonMm, pivotMm, angle180, scale, unityCenter);
 
             // ── Compute margin-zone area for each candidate ─────────────────────
             // Model bounds rectangle (CCW)
@@ -93,24 +93,24 @@ namespace UIOverhaul.Safezone
             modelPathD.Add(new PointD(unityMin.x, unityMax.y));
 
             var subj0 = new PathsD { ToPathD(cand0) };
-            var subj90 = new PathsD { ToPathD(cand90) };
+            var subj180 = new PathsD { ToPathD(cand180) };
             var clip = new PathsD { modelPathD };
             var margin0 = Clipper.Difference(subj0, clip, FillRule.NonZero);
-            var margin90 = Clipper.Difference(subj90, clip, FillRule.NonZero);
+            var margin180 = Clipper.Difference(subj180, clip, FillRule.NonZero);
 
             // ── Centroid dominance: margin centroid closer to origin = chosen rotation ───
             var centroid0 = ComputeMarginCentroid(margin0);
-            var centroid90 = ComputeMarginCentroid(margin90);
+            var centroid180 = ComputeMarginCentroid(margin180);
             float dist0 = centroid0.magnitude;
-            float dist90 = centroid90.magnitude;
+            float dist180 = centroid180.magnitude;
 
             // Distance is measured from the origin of the model-relative frame, not from
             // unityCenter. Ties, including both margins being empty, pick angle0.
-            var best = dist0 <= dist90 ? cand0 : cand90;
-            int chosenAngle = dist0 <= dist90 ? angle0 : angle90;
+            var best = dist0 <= dist180 ? cand0 : cand180;
+            int chosenAngle = dist0 <= dist180 ? angle0 : angle180;
 
             Debug.Log($"[SafezoneAligner] Best rotation: {chosenAngle}°, " +
-                      $"margin centroid dist: {angle0}°={dist0:F3}m, {angle90}°={dist90:F3}m, " +
+                      $"margin centroid dist: {angle0}°={dist0:F3}m, {angle180}°={dist180:F3}m, " +
                       $"error: {bestScore * 100:F1}%");
 
             // ── Log final alignment bounds ──────────────────────────────────────
@@ -139,9 +139,9 @@ namespace UIOverhaul.Safezone
             // These are the per-axis scale factors from DWG to Unity, and equal factors mean
             // matching aspect. Example: DWG 30 x 21 m to Unity 30 x 21 m gives 0 unswapped and
             // |30/21 - 21/30| / (30/21) ≈ 0.51 swapped.
-            float src = uW / dwgW;
-            float tgt = uH / dwgH;
-            return Mathf.Abs(src - tgt) / Mathf.Max(src, tgt);
+            float widthScale = uW / dwgW;
+            float heightScale = uH / dwgH;
+            return Mathf.Abs(widthScale - heightScale) / Mathf.Max(widthScale, heightScale);
         }
 
         /// <summary>

@@ -64,9 +64,9 @@ namespace UIOverhaul.Safezone
             {
                 if (!File.Exists(jsonPath))
                 {
-                    if (!File.Exists(dwgPath) || !DwgSafezoneParser.TryParse(dwgPath, out _, out var made))
+                    if (!File.Exists(dwgPath) || !DwgSafezoneParser.TryParse(dwgPath, out _, out var json))
                         return null;
-                    File.WriteAllText(jsonPath, made);
+                    File.WriteAllText(jsonPath, json);
                 }
                 var o = JObject.Parse(File.ReadAllText(jsonPath));
                 var e = new Entry

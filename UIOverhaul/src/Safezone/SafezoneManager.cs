@@ -178,7 +178,7 @@ namespace UIOverhaul.Safezone
         public void RecheckCollisions()
         {
             var newColliding = new HashSet<SceneObject>();
-            var collisionPairs = new List<(SceneObject, PathD)>();
+            var worldPolys = new List<(SceneObject, PathD)>();
 
             // Collect world-space polygons
             foreach (var kv in _entries)
@@ -190,18 +190,18 @@ namespace UIOverhaul.Safezone
                 if (!entry.Object.gameObject.activeInHierarchy) continue;
 
                 var worldPoly = TransformToWorld(entry.LocalPolygon, entry.Object.transform);
-                collisionPairs.Add((entry.Object, worldPoly));
+                worldPolys.Add((entry.Object, worldPoly));
             }
 
             // Every pair is tested once (j starts after i); with n objects that is n·(n−1)/2
             // intersections, e.g. 45 for 10 objects.
-            for (int i = 0; i < collisionPairs.Count; i++)
+            for (int i = 0; i < worldPolys.Count; i++)
             {
-                for (int j = i + 1; j < collisionPairs.Count; j++)
+                for (int j = i + 1; j < worldPolys.Count; j++)
                 {
                     var solution = Clipper.Intersect(
-                        new PathsD { collisionPairs[i].Item2 },
-                        new PathsD { collisionPairs[j].Item2 },
+                        new PathsD { worldPolys[i].Item2 },
+                        new PathsD { worldPolys[j].Item2 },
                         FillRule.NonZero
                     );
 
@@ -210,8 +210,8 @@ namespace UIOverhaul.Safezone
                     if (solution != null && solution.Count > 0 &&
                         solution[0].Count >= 3)
                     {
-                        newColliding.Add(collisionPairs[i].Item1);
-                        newColliding.Add(collisionPairs[j].Item1);
+                        newColliding.Add(worldPolys[i].Item1);
+                        newColliding.Add(worldPolys[j].Item1);
                     }
                 }
             }
@@ -373,11 +373,11 @@ namespace UIOverhaul.Safezone
             var box = obj.GetComponent<BoxCollider>();
             // Both coordinates are mirrored, which is a 180° turn about this centre: with centre
             // (1, 0), point (3, 2) maps to (−1, −2).
-            Vector2 cx = box != null ? new Vector2(box.center.x, box.center.z) : Vector2.zero;
+            Vector2 center = box != null ? new Vector2(box.center.x, box.center.z) : Vector2.zero;
 
             var flipped = new List<Vector2>(entry.LocalPolygon.Count);
             foreach (var pt in entry.LocalPolygon)
-                flipped.Add(new Vector2(2 * cx.x - pt.x, 2 * cx.y - pt.y));
+                flipped.Add(new Vector2(2 * center.x - pt.x, 2 * center.y - pt.y));
 
             // A new list is assigned instead of editing in place, so the outline is given the new
             // list through SetPolygon.
@@ -470,8 +470,8 @@ namespace UIOverhaul.Safezone
                     if (endIdx >= n) break;
                     if (remove[endIdx]) continue;
 
-                    float dist = (pts[endIdx] - pts[startIdx]).sqrMagnitude;
-                    if (dist <= SpikeDistance * SpikeDistance)
+                    float distSq = (pts[endIdx] - pts[startIdx]).sqrMagnitude;
+                    if (distSq <= SpikeDistance * SpikeDistance)
                     {
                         // Mark everything in between (exclusive of start, inclusive of end)
                         for (int removeIdx = startIdx + 1; removeIdx <= endIdx; removeIdx++)

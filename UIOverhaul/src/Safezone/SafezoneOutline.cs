@@ -159,8 +159,8 @@ namespace UIOverhaul.Safezone
                 normals[i] = new Vector2(-dir.y, dir.x);
             }
 
-            // Mitered outer and inner points for each vertex
-            var outer = new Vector3[m * 2];
+            // Mitered vertices and inner points for each vertex
+            var vertices = new Vector3[m * 2];
             var colors = new Color[m * 2];
 
             for (int i = 0; i < m; i++)
@@ -192,8 +192,8 @@ namespace UIOverhaul.Safezone
 
                 // Vertices sit 1 cm above y = 0 to avoid z-fighting with the floor, no matter how
                 // high the object is.
-                outer[i * 2 + 0] = new Vector3(outerPt.x, GroundOffset, outerPt.y);
-                outer[i * 2 + 1] = new Vector3(innerPt.x, GroundOffset, innerPt.y);
+                vertices[i * 2 + 0] = new Vector3(outerPt.x, GroundOffset, outerPt.y);
+                vertices[i * 2 + 1] = new Vector3(innerPt.x, GroundOffset, innerPt.y);
                 colors[i * 2 + 0] = _currentColor;
                 colors[i * 2 + 1] = _currentColor;
             }
@@ -214,7 +214,7 @@ namespace UIOverhaul.Safezone
             // Clear runs before the new vertices are set, so old triangles never point past a
             // shorter vertex array.
             _mesh.Clear();
-            _mesh.vertices = outer;
+            _mesh.vertices = vertices;
             _mesh.colors = colors;
             _mesh.triangles = tris;
             _mesh.RecalculateBounds();

@@ -53,11 +53,11 @@ namespace UIOverhaul.Safezone
             public int safezonePointCount;
             public string safezoneType;
             /// <summary>
-            /// Despite the Mm suffix, these hold metres: the mm extent is multiplied by 0.001
-            /// before storing, so 2400 mm becomes 2.4.
+            /// The model's extent in metres: the mm extent is multiplied by 0.001 before storing,
+            /// so 2400 mm becomes 2.4.
             /// </summary>
-            public float modelMm_x;
-            public float modelMm_z;
+            public float modelSizeX;
+            public float modelSizeZ;
             public double modelAngleDeg;
             public double modelAngleMod90;
             public double modelElongation;
@@ -92,7 +92,7 @@ namespace UIOverhaul.Safezone
             if (rootGo == null) { r.error = "Load returned null root"; return r; }
             try
             {
-                var sw2 = Stopwatch.StartNew();
+                var obbSw = Stopwatch.StartNew();
 
                 // AABB in model-root coordinates.
                 var filters = rootGo.GetComponentsInChildren<MeshFilter>(true);
@@ -143,7 +143,7 @@ namespace UIOverhaul.Safezone
                 // and angle are used, so the choice does not change results.
                 cxx /= n; cxz /= n; czz /= n;
 
-                sw2.Stop();
+                obbSw.Stop();
 
                 // Eigen-decomposition of 2x2 [[cxx,cxz],[cxz,czz]].
                 double tr = cxx + czz;
@@ -157,7 +157,7 @@ namespace UIOverhaul.Safezone
                 double angle = 0.5 * Math.Atan2(2 * cxz, cxx - czz) * 180.0 / Math.PI;
 
                 r.ok = true;
-                r.obbMs = sw2.ElapsedMilliseconds;
+                r.obbMs = obbSw.ElapsedMilliseconds;
                 r.vertexCount = n;
                 r.aabbX = maxX - minX;
                 r.aabbZ = maxZ - minZ;
@@ -214,9 +214,9 @@ namespace UIOverhaul.Safezone
 
             // 2) safezone bbox in DWG/block space (points are LOCAL to the block, mm), expanded by 5%
             //    on each side.
-            var pts0 = safezone.Points;
-            Vector2 bmin = pts0[0], bmax = pts0[0];
-            foreach (var p in pts0) { bmin = Vector2.Min(bmin, p); bmax = Vector2.Max(bmax, p); }
+            var safezonePts = safezone.Points;
+            Vector2 bmin = safezonePts[0], bmax = safezonePts[0];
+            foreach (var p in safezonePts) { bmin = Vector2.Min(bmin, p); bmax = Vector2.Max(bmax, p); }
             // A 5% margin on each side keeps model geometry that touches or slightly crosses the
             // safezone edge. For example, a 10000 mm wide zone is widened by 500 mm on each side.
             Vector2 pad = (bmax - bmin) * 0.05f;
@@ -251,8 +251,8 @@ namespace UIOverhaul.Safezone
                 if (p.x < mnX) mnX = p.x; if (p.x > mxX) mxX = p.x;
                 if (p.y < mnZ) mnZ = p.y; if (p.y > mxZ) mxZ = p.y;
             }
-            r.modelMm_x = (mxX - mnX) * 0.001f;
-            r.modelMm_z = (mxZ - mnZ) * 0.001f;
+            r.modelSizeX = (mxX - mnX) * 0.001f;
+            r.modelSizeZ = (mxZ - mnZ) * 0.001f;
 
             Pca(modelPts, out double mAng, out double mElong);
             r.modelAngleDeg = mAng;
@@ -339,8 +339,8 @@ namespace UIOverhaul.Safezone
                 // Below an elongation of 1.3 the principal axis is poorly defined, for example in
                 // a near-square footprint, so those rows are never flagged.
                 bool reliable = f.elongation > 1.3 && d.modelElongation > 1.3;
-                bool flag = reliable && residual > residualThreshold;
-                if (flag) flagged++;
+                bool isFlagged = reliable && residual > residualThreshold;
+                if (isFlagged) flagged++;
                 ok++;
 
                 // 1048576 is bytes per MiB, so for example 5242880 bytes prints as 5.0MB.
@@ -349,7 +349,7 @@ namespace UIOverhaul.Safezone
                     "| " + code + " | " + residual.ToString("F2") + " | " +
                     f.pcaAngleMod90.ToString("F2") + " | " + d.modelAngleMod90.ToString("F2") + " | " +
                     f.elongation.ToString("F2") + " | " + d.modelElongation.ToString("F2") + " | " +
-                    (reliable ? "yes" : "NO") + " | " + (flag ? "**YES**" : "no") + " | fbx " + fbxPart + " |\n");
+                    (reliable ? "yes" : "NO") + " | " + (isFlagged ? "**YES**" : "no") + " | fbx " + fbxPart + " |\n");
             }
 
             return "done: ok=" + ok + " flagged=" + flagged + " failed=" + failed + " -> " + docPath;
