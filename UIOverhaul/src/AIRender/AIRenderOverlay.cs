@@ -3,8 +3,8 @@ using UnityEngine.UIElements;
 
 namespace UIOverhaul.AIRender
 {
-    // The AI render studio's frame. The studio itself is an online service that the first commit
-    // does not name, so the overlay holds no more than its frame and a close button.
+    // The AI render studio's frame. The studio itself is an online service not named here, so the
+    // overlay holds no more than its frame and a close button.
     public class AIRenderOverlay : ModalWindow<AIRenderOverlay>
     {
         protected override string Title => "AI Render Studio";

@@ -24,7 +24,7 @@ namespace LandaDex
         {
             // Going through AddCommand rather than instantiating directly keeps the spawn in the
             // command manager's history.
-            SingletonMonoBehaviour<NewCommandManager>.instance.AddCommand(new SpawnPrefabCommand(prefabToSpawn));
+            NewCommandManager.instance.AddCommand(new SpawnPrefabCommand(prefabToSpawn));
         }
     }
 }

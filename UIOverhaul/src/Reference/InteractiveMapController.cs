@@ -215,13 +215,13 @@ namespace UIOverhaul.Reference
 
             if (double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double lat)
                 && double.TryParse(match.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double lng)
-                && double.TryParse(match.Groups[3].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
+                && double.TryParse(match.Groups[3].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double scale))
             {
                 Lat = lat;
                 Lng = lng;
                 // An "m" scale is metres of view height and gets converted; a "z" scale is already
                 // a zoom level.
-                Zoom = match.Groups[4].Value == "m" ? MetresToZoom(value, lat) : (float)value;
+                Zoom = match.Groups[4].Value == "m" ? MetresToZoom(scale, lat) : (float)scale;
                 HasView = true;
                 OnViewChanged?.Invoke();
             }

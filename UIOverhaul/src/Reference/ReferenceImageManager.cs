@@ -83,7 +83,7 @@ namespace UIOverhaul.Reference
         }
 
         public void BeginSelectionDisplay() { _selectionVisible = true;  RefreshHighlights(); }
-        public void EndSelectionDisplay()   { _selectionVisible = false; foreach (var i in _images) i.SetHighlighted(true); }
+        public void EndSelectionDisplay()   { _selectionVisible = false; foreach (var img in _images) img.SetHighlighted(true); }
 
         /// <summary>Returns the topmost image under the XZ point (the last added wins).</summary>
         public ReferenceImage PickAt(float x, float z)
@@ -113,14 +113,14 @@ namespace UIOverhaul.Reference
 
         public void ClearAll()
         {
-            foreach (var i in _images) i.Dispose();
+            foreach (var img in _images) img.Dispose();
             _images.Clear();
             _active = null;
         }
 
         private void RefreshHighlights()
         {
-            foreach (var i in _images) i.SetHighlighted(i == _active);
+            foreach (var img in _images) img.SetHighlighted(img == _active);
         }
 
         private ReferenceImage Build(string path, Vector3 position, float width, float height, float rotationY)
@@ -171,12 +171,12 @@ namespace UIOverhaul.Reference
                 byte[] bytes = File.ReadAllBytes(path);
                 // The 2×2 size is a placeholder. LoadImage resizes the texture to the decoded
                 // image.
-                var t2 = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+                var loaded = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 // The texture is destroyed on a failed decode so nothing is left over.
-                if (!t2.LoadImage(bytes)) { UnityEngine.Object.Destroy(t2); return false; }
+                if (!loaded.LoadImage(bytes)) { UnityEngine.Object.Destroy(loaded); return false; }
                 // Clamp stops opposite edges bleeding into each other at the quad border.
-                t2.wrapMode = TextureWrapMode.Clamp;
-                tex = t2;
+                loaded.wrapMode = TextureWrapMode.Clamp;
+                tex = loaded;
                 return true;
             }
             catch (Exception e) { Debug.LogWarning("[ReferenceImageManager] Image read error: " + e.Message); return false; }

@@ -188,9 +188,9 @@ namespace UIOverhaul.Reference
         public static double MetresPerPixel(double lat, int zoom)
         {
             // Example at the equator, zoom 20: 156543.03392 / 1048576 / 2 ≈ 0.0746 m per pixel, so
-            // 1280 pixels ≈ 95.5 m. At latitude 60° cos is 0.5, which halves this. The final /2
-            // accounts for scale 2.
-            return EquatorMetresPerPixel * Math.Cos(lat * Math.PI / 180d) / Math.Pow(2d, zoom) / 2d;
+            // 1280 pixels ≈ 95.5 m. At latitude 60° cos is 0.5, which halves this. The final
+            // division accounts for scale 2.
+            return EquatorMetresPerPixel * Math.Cos(lat * Math.PI / 180d) / Math.Pow(2d, zoom) / Scale;
         }
 
         private static bool TryParseLatLng(string text, out double lat, out double lng)

@@ -61,7 +61,7 @@ namespace UIOverhaul.Screenshot
                 yield break;
             }
             string path = ScreenshotGallery.Save(capture.ResultBytes);
-            TitleLabel.text = "Screenshot";
+            TitleLabel.text = Title;
             _message.text = "Saved to the gallery: " + Path.GetFileName(path);
             Fill(new[] { path });
             _galleryBtn.style.display = DisplayStyle.Flex;
