@@ -124,12 +124,12 @@ namespace UIOverhaul.UI.Shell
                 if (obj == null || string.IsNullOrEmpty(obj.ProductCode)) continue;
                 // Decoratives are skipped before any catalog lookup; they never add to the total
                 // even if a catalog code happens to match.
-                if (obj.ProductCode.StartsWith("dec-", StringComparison.OrdinalIgnoreCase)) continue;
+                if (obj.ProductCode.StartsWith(SceneObjectFactory.DecorativePrefix, StringComparison.OrdinalIgnoreCase)) continue;
 
-                var p = ProductCache.Instance.FindByCode(obj.ProductCode);
-                if (p == null) continue;
+                var product = ProductCache.Instance.FindByCode(obj.ProductCode);
+                if (product == null) continue;
 
-                DisplayPrice price = p.GetDisplayPrice();
+                DisplayPrice price = product.GetDisplayPrice();
                 if (!price.HasPrice) continue;
 
                 // Any currency other than Euro is summed as dollars, so a third currency would
@@ -205,12 +205,12 @@ namespace UIOverhaul.UI.Shell
                 obj.ProductCode.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0)
                 return true;
 
-            if (obj.ProductCode != null && obj.ProductCode.StartsWith("dec-", StringComparison.OrdinalIgnoreCase))
+            if (obj.ProductCode != null && obj.ProductCode.StartsWith(SceneObjectFactory.DecorativePrefix, StringComparison.OrdinalIgnoreCase))
             {
-                // Substring(4) strips the four-character "dec-" prefix to get the manifest ID. A
+                // Substring strips the "dec-" prefix to get the manifest ID. A
                 // decorative matches by code or display name only and never falls through to the
                 // product cache.
-                var dec = DecorativeManifest.FindById(obj.ProductCode.Substring(4));
+                var dec = DecorativeManifest.FindById(obj.ProductCode.Substring(SceneObjectFactory.DecorativePrefix.Length));
                 return dec != null && !string.IsNullOrEmpty(dec.displayName) &&
                        dec.displayName.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0;
             }
@@ -262,11 +262,11 @@ namespace UIOverhaul.UI.Shell
             // render lands in the cache. Products: raster thumbnail off the main
             // featured_image from the cloud feed, with the thumb's gray fill as
             // the placeholder until it arrives.
-            bool isDecorative = entry.Code.StartsWith("dec-", StringComparison.OrdinalIgnoreCase);
+            bool isDecorative = entry.Code.StartsWith(SceneObjectFactory.DecorativePrefix, StringComparison.OrdinalIgnoreCase);
             // dec stays null for unknown decorative IDs; the row then shows the raw code on both
             // lines with no thumbnail.
-            var dec = isDecorative ? DecorativeManifest.FindById(entry.Code.Substring(4)) : null;
-            var productForThumb = (!isDecorative && ProductCache.Exists)
+            var dec = isDecorative ? DecorativeManifest.FindById(entry.Code.Substring(SceneObjectFactory.DecorativePrefix.Length)) : null;
+            var product = (!isDecorative && ProductCache.Exists)
                 ? ProductCache.Instance.FindByCode(entry.Code) : null;
             if (isDecorative && dec != null)
             {
@@ -278,13 +278,13 @@ namespace UIOverhaul.UI.Shell
                         thumbImage.image = tex;
                 });
             }
-            else if (productForThumb != null && !string.IsNullOrEmpty(productForThumb.featured_image))
+            else if (product != null && !string.IsNullOrEmpty(product.featured_image))
             {
                 // Relative image paths are joined to the catalog host with exactly one slash:
                 // "img/a.png" and "/img/a.png" both give ".../img/a.png".
-                string url = productForThumb.featured_image.StartsWith("http")
-                    ? productForThumb.featured_image
-                    : "https://catalog.example" + (productForThumb.featured_image.StartsWith("/") ? "" : "/") + productForThumb.featured_image;
+                string url = product.featured_image.StartsWith("http")
+                    ? product.featured_image
+                    : "https://catalog.example" + (product.featured_image.StartsWith("/") ? "" : "/") + product.featured_image;
                 ImageCache.Instance.RequestSprite(url, sprite =>
                 {
                     if (sprite != null && thumbImage.parent != null)
@@ -304,24 +304,24 @@ namespace UIOverhaul.UI.Shell
             // the raw code when nothing resolves.
             if (isDecorative && dec != null && !string.IsNullOrEmpty(dec.displayName))
                 name = dec.displayName;
-            else if (productForThumb != null && !string.IsNullOrEmpty(productForThumb.list_name))
-                name = productForThumb.list_name;
-            else if (productForThumb != null && !string.IsNullOrEmpty(productForThumb.name))
-                name = productForThumb.name;
+            else if (product != null && !string.IsNullOrEmpty(product.list_name))
+                name = product.list_name;
+            else if (product != null && !string.IsNullOrEmpty(product.name))
+                name = product.name;
 
-            var name_label = new Label(entry.ShowOrdinal ? $"{name}  #{entry.Ordinal}" : name);
-            name_label.AddToClassList("product-list-row-title");
-            col.Add(name_label);
+            var nameLabel = new Label(entry.ShowOrdinal ? $"{name}  #{entry.Ordinal}" : name);
+            nameLabel.AddToClassList("product-list-row-title");
+            col.Add(nameLabel);
 
-            var code_label = new Label(isDecorative
+            var codeLabel = new Label(isDecorative
                 ? (dec != null && !string.IsNullOrEmpty(dec.category)
                     ? dec.category
                     : entry.Code
                   )
                 : entry.Code
             );
-            code_label.AddToClassList("product-list-row-code");
-            col.Add(code_label);
+            codeLabel.AddToClassList("product-list-row-code");
+            col.Add(codeLabel);
 
             // Lock toggle: a floating icon-only button at the row's right (not
             // embedded in the text column, mirroring the image thumb on the left).

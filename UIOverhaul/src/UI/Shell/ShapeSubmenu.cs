@@ -52,8 +52,7 @@ namespace UIOverhaul.UI.Shell
             }
             foreach (var value in values)
             {
-                var v = value;
-                var btn = new Button(() => { set(v); Mark(); }) { text = label(v) };
+                var btn = new Button(() => { set(value); Mark(); }) { text = label(value) };
                 btn.AddToClassList("shape-submenu-btn");
                 buttons.Add(btn);
                 _root.Add(btn);

@@ -96,8 +96,8 @@ namespace UIOverhaul.UI.Shell
             float x, y;
             // Targets in the top 12% of the window count as top-bar items and get the tip below
             // them; all others get it to their right.
-            bool topBarTop = bound.yMin < root.height * 0.12f;
-            if (topBarTop)
+            bool isTopBarTarget = bound.yMin < root.height * 0.12f;
+            if (isTopBarTarget)
             {
                 // Centres horizontally, e.g. an 40-wide button at x 100 with an 80-wide tip gives
                 // x = 80.
