@@ -116,7 +116,7 @@ namespace UIOverhaul.Export
             _isExporting = true;
             var bar = GlobalLoadingBar.Instance;
 
-            // ---- Step 0: Cover image -> load a gallery image or capture top-down ----
+            // ---- Cover image -> load a gallery image or capture top-down ----
             byte[] imageBytes = null;
             if (choice.Kind == PdfImagePicker.ChoiceKind.Gallery && !string.IsNullOrEmpty(choice.GalleryPath))
             {
@@ -154,7 +154,7 @@ namespace UIOverhaul.Export
             try
             {
                 // Aggregate products by code
-                Dictionary<string, int> binCounts = new Dictionary<string, int>();
+                Dictionary<string, int> countsByCode = new Dictionary<string, int>();
                 // Only active objects with a non-empty ProductCode are counted. For example, three
                 // active "A" objects and one "B" give A:3 and B:1.
                 SceneObject[] allObjects = FindObjectsByType<SceneObject>(FindObjectsSortMode.None);
@@ -162,22 +162,21 @@ namespace UIOverhaul.Export
                 {
                     SceneObject obj = allObjects[i];
                     if (obj == null) continue;
-                    GameObject go = obj.gameObject;
-                    if (!go.activeInHierarchy) continue;
+                    if (!obj.gameObject.activeInHierarchy) continue;
                     string code = obj.ProductCode;
                     if (string.IsNullOrEmpty(code)) continue;
-                    if (binCounts.ContainsKey(code))
+                    if (countsByCode.ContainsKey(code))
                     {
-                        binCounts[code]++;
+                        countsByCode[code]++;
                     }
                     else
                     {
-                        binCounts[code] = 1;
+                        countsByCode[code] = 1;
                     }
                 }
 
-                List<ProductRow> rows = new List<ProductRow>(binCounts.Count);
-                foreach (KeyValuePair<string, int> kvp in binCounts)
+                List<ProductRow> rows = new List<ProductRow>(countsByCode.Count);
+                foreach (KeyValuePair<string, int> kvp in countsByCode)
                 {
                     int? capacity = null;
                     // Without a cache or a matching product, the row has no capacity and no price.

@@ -42,8 +42,7 @@ namespace UIOverhaul.Export
 
             yPos = DrawHeader(gfx, page, data, contentWidth, yPos);
             yPos = DrawProjectInfo(gfx, data, contentWidth, yPos);
-            // yPos is both updated through ref and returned, and both carry the same value.
-            yPos = DrawScreenshot(gfx, page, data.ScreenshotPng, contentWidth, ref yPos);
+            yPos = DrawScreenshot(gfx, page, data.ScreenshotPng, contentWidth, yPos);
             // The table methods take page and gfx by ref because EnsureSpace may add a page and
             // replace both. Later steps must keep drawing on the replaced objects.
             yPos = DrawProductTable(document, ref page, ref gfx, data, contentWidth, yPos);
@@ -135,45 +134,38 @@ namespace UIOverhaul.Export
             return yPos;
         }
 
-        private static double DrawScreenshot(XGraphics gfx, PdfPage page, byte[] jpegBytes, double contentWidth, ref double yPos)
+        private static double DrawScreenshot(XGraphics gfx, PdfPage page, byte[] pngBytes, double contentWidth, double yPos)
         {
-            if (jpegBytes == null || jpegBytes.Length == 0)
+            if (pngBytes == null || pngBytes.Length == 0)
             {
                 return yPos;
             }
 
-            try
+            MemoryStream imgStream = new MemoryStream();
+            imgStream.Write(pngBytes, 0, pngBytes.Length);
+            imgStream.Position = 0;
+
+            XImage img = XImage.FromStream(imgStream);
+            double aspect = (double)img.PixelWidth / img.PixelHeight;
+            double drawWidth = contentWidth;
+            double drawHeight = drawWidth / aspect;
+
+            // The screenshot never moves to a new page; it is shrunk to fit what remains of
+            // this one, keeping 20 pt spare. On A4 (595 x 842 pt) the content width is 515. A
+            // 1920x1080 image drawn at yPos 200 gets about 290 pt of height, which fits under
+            // the 572 pt cap.
+            double availableHeight = page.Height.Point - MarginBottom - yPos;
+            if (drawHeight > availableHeight - 20)
             {
-                MemoryStream imgStream = new MemoryStream();
-                imgStream.Write(jpegBytes, 0, jpegBytes.Length);
-                imgStream.Position = 0;
-
-                XImage img = XImage.FromStream(imgStream);
-                double aspect = (double)img.PixelWidth / img.PixelHeight;
-                double drawWidth = contentWidth;
-                double drawHeight = drawWidth / aspect;
-
-                // The screenshot never moves to a new page; it is shrunk to fit what remains of
-                // this one, keeping 20 pt spare. On A4 (595 x 842 pt) the content width is 515. A
-                // 1920x1080 image drawn at yPos 200 gets about 290 pt of height, which fits under
-                // the 572 pt cap.
-                double availableHeight = page.Height.Point - MarginBottom - yPos;
-                if (drawHeight > availableHeight - 20)
-                {
-                    drawHeight = availableHeight - 20;
-                    drawWidth = drawHeight * aspect;
-                }
-
-                double imgX = MarginLeft + (contentWidth - drawWidth) / 2;
-                gfx.DrawImage(img, imgX, yPos, drawWidth, drawHeight);
-                gfx.DrawRectangle(new XPen(BorderColor, 0.5), imgX, yPos, drawWidth, drawHeight);
-
-                yPos += drawHeight + LineSpacing;
+                drawHeight = availableHeight - 20;
+                drawWidth = drawHeight * aspect;
             }
-            catch
-            {
-                throw;
-            }
+
+            double imgX = MarginLeft + (contentWidth - drawWidth) / 2;
+            gfx.DrawImage(img, imgX, yPos, drawWidth, drawHeight);
+            gfx.DrawRectangle(new XPen(BorderColor, 0.5), imgX, yPos, drawWidth, drawHeight);
+
+            yPos += drawHeight + LineSpacing;
 
             return yPos;
         }
@@ -419,10 +411,10 @@ namespace UIOverhaul.Export
                     double footerY = page.Height.Point - 30;
 
                     string pageNum = $"Page {p + 1} of {doc.PageCount}";
-                    XSize pageSize = gfx.MeasureString(pageNum, footerFont);
+                    XSize pageNumSize = gfx.MeasureString(pageNum, footerFont);
                     double contentWidth = page.Width.Point - MarginLeft - MarginRight;
                     gfx.DrawString(pageNum, footerFont, XBrushes.Gray,
-                        new XPoint(MarginLeft + (contentWidth - pageSize.Width) / 2, footerY));
+                        new XPoint(MarginLeft + (contentWidth - pageNumSize.Width) / 2, footerY));
 
                     string genStr = $"Generated {date:dd.MM.yyyy HH:mm}";
                     XSize genSize = gfx.MeasureString(genStr, footerFont);

@@ -77,24 +77,24 @@ namespace UIOverhaul.Export
             var bar = GlobalLoadingBar.Instance;
             bar.Show("Exporting " + format + "...");
             GameObject root = null;
-            Task<bool> glb = null;
+            Task<bool> glbTask = null;
             bool ok = false;
             string error = null;
             try
             {
                 root = BuildExportRoot();
-                if (format == "GLB") glb = GlbExporter.ExportToFile(root, path);
+                if (format == "GLB") glbTask = GlbExporter.ExportToFile(root, path);
                 else ok = RuntimeFbxExporter.Export(root, path);
             }
             catch (Exception e)
             {
                 error = e.Message;
             }
-            if (glb != null)
+            if (glbTask != null)
             {
-                while (!glb.IsCompleted) yield return null;
-                if (glb.IsFaulted) error = glb.Exception.GetBaseException().Message;
-                else ok = glb.Result;
+                while (!glbTask.IsCompleted) yield return null;
+                if (glbTask.IsFaulted) error = glbTask.Exception.GetBaseException().Message;
+                else ok = glbTask.Result;
             }
             if (root != null) Destroy(root);
             _isExporting = false;

@@ -209,9 +209,9 @@ namespace UIOverhaul.SaveLoad
                 GroundAreaManager.Instance.Add(new GroundArea.GroundArea(vertices, a.Material, a.Bezier, a.Open));
             }
             var missing = new List<string>();
-            foreach (var i in file.ReferenceImages)
-                if (ReferenceImageManager.Instance.LoadImage(i.Path, ToVector3(i.Position), i.Width, i.Height, i.Yaw) == null)
-                    missing.Add(i.Path);
+            foreach (var image in file.ReferenceImages)
+                if (ReferenceImageManager.Instance.LoadImage(image.Path, ToVector3(image.Position), image.Width, image.Height, image.Yaw) == null)
+                    missing.Add(image.Path);
             if (missing.Count > 0)
                 ErrorDialog.Show("Open Project", "These reference images could not be read:\n" + string.Join("\n", missing));
             // Import reports a drawing it can't read itself.

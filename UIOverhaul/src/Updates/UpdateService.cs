@@ -93,9 +93,9 @@ namespace UIOverhaul.Updates
 
         private IEnumerator CheckCoroutine(Action<UpdateInfo> onUpdate, Action onUpToDate, Action<string> onError)
         {
-            var separator = BaseUrl.TrimEnd('/');
+            var baseUrl = BaseUrl.TrimEnd('/');
             // The tick count makes each request URL unique so caches do not serve an old manifest.
-            string manifestUrl = separator + "/version.json?t=" + DateTime.UtcNow.Ticks;
+            string manifestUrl = baseUrl + "/version.json?t=" + DateTime.UtcNow.Ticks;
 
             using (var req = UnityWebRequest.Get(manifestUrl))
             {
