@@ -44,10 +44,9 @@ namespace UIOverhaul.UI
             ClearImages(_list);
             foreach (string path in ScreenshotGallery.List())
             {
-                string p = path;
-                var btn = new Button(() => Answer(new Choice(ChoiceKind.Gallery, p))) { text = Path.GetFileName(p) };
+                var btn = new Button(() => Answer(new Choice(ChoiceKind.Gallery, path))) { text = Path.GetFileName(path) };
                 btn.AddToClassList("pdf-picker-item");
-                AddImage(btn, p);
+                AddImage(btn, path);
                 _list.contentContainer.Add(btn);
             }
             Open();

@@ -536,7 +536,7 @@ namespace UIOverhaul.UI
             handle.style.borderBottomLeftRadius = HandleSize;
             handle.style.borderBottomRightRadius = HandleSize;
 
-            handle.style.backgroundColor = new Color(1f, 1f, 1f, 1f);
+            handle.style.backgroundColor = Color.white;
             float borderWidth = 2f;
             handle.style.borderLeftWidth = borderWidth;
             handle.style.borderRightWidth = borderWidth;

@@ -399,7 +399,7 @@ namespace UIOverhaul.UI
             // An empty status (not null) blanks the status line while busy is cleared, before the
             // error dialog appears.
             SetBusy(false, string.Empty);
-            global::UIOverhaul.UI.ErrorDialog.Show("Satellite Reference", message);
+            ErrorDialog.Show("Satellite Reference", message);
         }
         #endregion
 

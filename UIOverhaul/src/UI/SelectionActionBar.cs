@@ -95,20 +95,20 @@ namespace UIOverhaul.UI
                 return;
             }
 
-            foreach (var b in Buttons())
+            foreach (var entry in Buttons())
             {
-                if (b.IsDivider)
+                if (entry.IsDivider)
                 {
                     var div = new VisualElement();
                     div.AddToClassList("selection-action-bar-divider");
                     _bar.Add(div);
                     continue;
                 }
-                var btn = new Button(b.Callback) { name = "action-" + b.Id };
+                var btn = new Button(entry.Callback) { name = "action-" + entry.Id };
                 btn.AddToClassList("selection-action-btn");
-                if (b.Icon != null) btn.style.backgroundImage = new StyleBackground(b.Icon);
-                else btn.text = b.Tooltip;
-                TooltipHelper.RegisterTooltip(btn, b.Tooltip);
+                if (entry.Icon != null) btn.style.backgroundImage = new StyleBackground(entry.Icon);
+                else btn.text = entry.Tooltip;
+                TooltipHelper.RegisterTooltip(btn, entry.Tooltip);
                 _bar.Add(btn);
             }
             _bar.style.display = DisplayStyle.Flex;
