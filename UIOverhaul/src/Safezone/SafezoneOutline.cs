@@ -159,7 +159,7 @@ namespace UIOverhaul.Safezone
                 normals[i] = new Vector2(-dir.y, dir.x);
             }
 
-            // Mitered vertices and inner points for each vertex
+            // Mitered outer and inner points for each vertex
             var vertices = new Vector3[m * 2];
             var colors = new Color[m * 2];
 
